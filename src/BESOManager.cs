@@ -12,6 +12,8 @@ using UnityEngine.UI;
 /// </summary>
 public class BESOManager : MonoBehaviour
 {
+    public enum MODE { DRAW, ERASE, SETNONVOID, SETNONSOLID }
+
     public int TexRes;
     public string ReadPath;
     public string SavePath;

@@ -1,0 +1,258 @@
+// Stand-in for the Unity engine (UnityEngine): rays against the triangles of MeshColliders, and the
+// test that finds the object under the mouse. Rotation is ignored; scale then position, parents included.
+using System;
+
+namespace UnityEngine
+{
+    public struct Ray
+    {
+        public Ray(Vector3 origin, Vector3 direction)
+        {
+            this.origin = origin;
+            float length = (float)Math.Sqrt(direction.x * direction.x + direction.y * direction.y + direction.z * direction.z);
+            this.direction = length > 0 ? new Vector3(direction.x / length, direction.y / length, direction.z / length) : direction;
+        }
+
+        public Vector3 origin { get; set; }
+
+        public Vector3 direction { get; set; }
+    }
+
+    public struct RaycastHit
+    {
+        public Transform transform { get; internal set; }
+
+        public int triangleIndex { get; internal set; }
+
+        public Vector3 point { get; internal set; }
+
+        public float distance { get; internal set; }
+
+        public Vector2 textureCoord { get; internal set; }
+    }
+
+    public static class Physics
+    {
+        const double Eps = 1e-6;
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo)
+        {
+            return Cast(origin, direction, float.PositiveInfinity, out hitInfo);
+        }
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            return Cast(ray.origin, ray.direction, maxDistance, out hitInfo);
+        }
+
+        /// <summary>Nothing to bake: rays read the mesh directly.</summary>
+        public static void BakeMesh(int meshID, bool convex)
+        {
+        }
+
+        /// <summary>The nearest hit on any triangle of an active MeshCollider within maxDistance.</summary>
+        static bool Cast(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hitInfo)
+        {
+            hitInfo = default(RaycastHit);
+            double[] o = { origin.x, origin.y, origin.z };
+            double[] d = { direction.x, direction.y, direction.z };
+            double length = Math.Sqrt(d[0] * d[0] + d[1] * d[1] + d[2] * d[2]);
+            if (length == 0)
+            {
+                return false;
+            }
+            for (int k = 0; k < 3; k++)
+            {
+                d[k] /= length;
+            }
+            bool found = false;
+            double best = maxDistance;
+            foreach (GameObject go in Engine.Objects)
+            {
+                if (!go.activeInHierarchy || go.destroyed)
+                {
+                    continue;
+                }
+                foreach (Component c in go.components.ToArray())
+                {
+                    if (c is MeshCollider collider && !c.destroyed && collider.sharedMesh != null)
+                    {
+                        found |= HitMesh(collider, o, d, ref best, ref hitInfo);
+                    }
+                }
+            }
+            return found;
+        }
+
+        /// <summary>Tests one collider; on a hit nearer than best, fills hit and lowers best.</summary>
+        static bool HitMesh(MeshCollider collider, double[] o, double[] d, ref double best, ref RaycastHit hit)
+        {
+            Mesh mesh = collider.sharedMesh;
+            Vector3[] vertices = mesh.vertices;
+            int[] triangles = mesh.triangles;
+            if (vertices == null || triangles == null || vertices.Length == 0)
+            {
+                return false;
+            }
+
+            // Without rotation a transform chain is world = position + lossyScale * local.
+            Vector3 pos = collider.transform.position;
+            Vector3 scale = collider.transform.lossyScale;
+            var w = new double[vertices.Length * 3];
+            double[] min = { double.MaxValue, double.MaxValue, double.MaxValue };
+            double[] max = { double.MinValue, double.MinValue, double.MinValue };
+            for (int i = 0; i < vertices.Length; i++)
+            {
+                w[3 * i] = pos.x + (double)scale.x * vertices[i].x;
+                w[3 * i + 1] = pos.y + (double)scale.y * vertices[i].y;
+                w[3 * i + 2] = pos.z + (double)scale.z * vertices[i].z;
+                for (int k = 0; k < 3; k++)
+                {
+                    min[k] = Math.Min(min[k], w[3 * i + k]);
+                    max[k] = Math.Max(max[k], w[3 * i + k]);
+                }
+            }
+            if (!HitsBox(o, d, min, max, best))
+            {
+                return false;
+            }
+
+            bool found = false;
+            double bu = 0;
+            double bv = 0;
+            int bestTriangle = -1;
+            for (int t = 0; t + 2 < triangles.Length; t += 3)
+            {
+                int a = 3 * triangles[t];
+                int b = 3 * triangles[t + 1];
+                int c = 3 * triangles[t + 2];
+                double e1x = w[b] - w[a], e1y = w[b + 1] - w[a + 1], e1z = w[b + 2] - w[a + 2];
+                double e2x = w[c] - w[a], e2y = w[c + 1] - w[a + 1], e2z = w[c + 2] - w[a + 2];
+                double px = d[1] * e2z - d[2] * e2y, py = d[2] * e2x - d[0] * e2z, pz = d[0] * e2y - d[1] * e2x;
+                double det = e1x * px + e1y * py + e1z * pz;
+                if (Math.Abs(det) < 1e-12)
+                {
+                    continue;
+                }
+                double inv = 1 / det;
+                double sx = o[0] - w[a], sy = o[1] - w[a + 1], sz = o[2] - w[a + 2];
+                double u = (sx * px + sy * py + sz * pz) * inv;
+                if (u < -Eps || u > 1 + Eps)
+                {
+                    continue;
+                }
+                double qx = sy * e1z - sz * e1y, qy = sz * e1x - sx * e1z, qz = sx * e1y - sy * e1x;
+                double v = (d[0] * qx + d[1] * qy + d[2] * qz) * inv;
+                if (v < -Eps || u + v > 1 + Eps)
+                {
+                    continue;
+                }
+                double dist = (e2x * qx + e2y * qy + e2z * qz) * inv;
+                if (dist < 0 || dist > best || (found && dist >= best))
+                {
+                    continue;
+                }
+                found = true;
+                best = dist;
+                bestTriangle = t / 3;
+                bu = u;
+                bv = v;
+            }
+            if (!found)
+            {
+                return false;
+            }
+
+            int i0 = triangles[3 * bestTriangle];
+            int i1 = triangles[3 * bestTriangle + 1];
+            int i2 = triangles[3 * bestTriangle + 2];
+            double w0 = 1 - bu - bv;
+            Vector2[] uv = mesh.uv;
+            Vector2 texture = new Vector2(0, 0);
+            if (uv != null && uv.Length == vertices.Length)
+            {
+                texture = new Vector2(
+                    (float)(w0 * uv[i0].x + bu * uv[i1].x + bv * uv[i2].x),
+                    (float)(w0 * uv[i0].y + bu * uv[i1].y + bv * uv[i2].y));
+            }
+            hit.transform = collider.transform;
+            hit.triangleIndex = bestTriangle;
+            hit.distance = (float)best;
+            hit.point = new Vector3((float)(o[0] + d[0] * best), (float)(o[1] + d[1] * best), (float)(o[2] + d[2] * best));
+            hit.textureCoord = texture;
+            return true;
+        }
+
+        /// <summary>Whether the ray meets the box (slightly grown) within maxDistance.</summary>
+        static bool HitsBox(double[] o, double[] d, double[] min, double[] max, double maxDistance)
+        {
+            double near = 0;
+            double far = maxDistance;
+            for (int k = 0; k < 3; k++)
+            {
+                double lo = min[k] - Eps;
+                double hi = max[k] + Eps;
+                if (Math.Abs(d[k]) < 1e-12)
+                {
+                    if (o[k] < lo || o[k] > hi)
+                    {
+                        return false;
+                    }
+                    continue;
+                }
+                double t1 = (lo - o[k]) / d[k];
+                double t2 = (hi - o[k]) / d[k];
+                near = Math.Max(near, Math.Min(t1, t2));
+                far = Math.Min(far, Math.Max(t1, t2));
+                if (near > far)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The object nearest the camera among the MeshColliders hit by the mouse ray and the
+        /// BoxCollider2Ds whose box holds the mouse's world point; null when there is none.
+        /// </summary>
+        internal static GameObject ObjectUnderMouse()
+        {
+            Camera cam = Camera.main;
+            if (cam == null)
+            {
+                return null;
+            }
+            Ray ray = cam.ScreenPointToRay(Input.mousePosition);
+            GameObject under = null;
+            double nearest = double.PositiveInfinity;
+            if (Cast(ray.origin, ray.direction, float.PositiveInfinity, out RaycastHit hit))
+            {
+                under = hit.transform.gameObject;
+                nearest = hit.distance;
+            }
+            Vector3 m = ray.origin;
+            foreach (GameObject go in Engine.Objects)
+            {
+                if (!go.activeInHierarchy || go.destroyed)
+                {
+                    continue;
+                }
+                BoxCollider2D box = go.GetComponent<BoxCollider2D>();
+                if (box == null || !box.enabled)
+                {
+                    continue;
+                }
+                Vector3 p = go.transform.position;
+                Vector3 s = go.transform.lossyScale;
+                double depth = p.z - m.z;
+                if (Math.Abs(m.x - p.x) <= Math.Abs(s.x) / 2 && Math.Abs(m.y - p.y) <= Math.Abs(s.y) / 2 && depth >= 0 && depth < nearest)
+                {
+                    under = go;
+                    nearest = depth;
+                }
+            }
+            return under;
+        }
+    }
+}
