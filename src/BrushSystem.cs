@@ -118,6 +118,7 @@ public class BrushSystem : MonoBehaviour
         besoManager.recorded_Texture = drawMesh.texture;  
         
         CalElementWeights();
+        if (filtering) simpleFilteringElems();
         // Removes duplicate element indices while keeping their first-seen order.
         besoManager.SolidDomain = besoManager.SolidDomain.Select(x => x).GroupBy(y => y).Select(y => y.First()).ToList();
         besoManager.VoidDomain = besoManager.VoidDomain.Select(x => x).GroupBy(y => y).Select(y => y.First()).ToList();

@@ -242,7 +242,7 @@ public class SaveModel
         BESOModelStream.WriteLine("Change," + ibeso.delta.ToString());
 
         BESOModelStream.WriteLine("*Random");
-        BESOModelStream.WriteLine("Min," + randomPenalty.ToString());
+        BESOModelStream.WriteLine("RandomPenalty," + randomPenalty.ToString());
         BESOModelStream.WriteLine("Seed," + random_seed.ToString());
 
         BESOModelStream.WriteLine("*Subjective weights");

@@ -159,9 +159,8 @@ public class SetConditionsManager : MonoBehaviour
 
     public void SetLoadCheck()
     {
-        SetLoadPanel.SetActive(false);
-
         InputField[] inputfields = SetLoadPanel.GetComponentsInChildren<InputField>();
+        SetLoadPanel.SetActive(false);
 
         float x = 0, y = 0;
         foreach (InputField inputfield in inputfields)

@@ -135,13 +135,13 @@ namespace UnityEngine
             return default(T);
         }
 
-        /// <summary>This object first, then its children depth first; inactive ones included.</summary>
+        /// <summary>This object first, then its children depth first; active ones only.</summary>
         public T GetComponentInChildren<T>()
         {
             foreach (GameObject go in transform.Subtree())
             {
                 T t = go.GetComponent<T>();
-                if (t != null)
+                if (t != null && go.activeInHierarchy)
                 {
                     return t;
                 }
@@ -149,7 +149,7 @@ namespace UnityEngine
             return default(T);
         }
 
-        /// <summary>Every T on this object and its descendants, depth first; inactive ones included.</summary>
+        /// <summary>Every T on the active objects of this one and its descendants, depth first.</summary>
         public T[] GetComponentsInChildren<T>()
         {
             var found = new List<T>();
@@ -157,7 +157,7 @@ namespace UnityEngine
             {
                 foreach (Component c in go.components)
                 {
-                    if (c is T t && !c.destroyed)
+                    if (c is T t && !c.destroyed && go.activeInHierarchy)
                     {
                         found.Add(t);
                     }
