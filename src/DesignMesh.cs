@@ -32,6 +32,7 @@ public class DesignMesh : MonoBehaviour
                 meshFilter.mesh = solution.designMesh;
                 break;
             case BESOStatus.Stop:
+                meshFilter.mesh = solution.designMesh;
                 break;
             case BESOStatus.Score:
                 break;
