@@ -530,7 +530,7 @@ public class BESO
         for (int j = 0; j < RollerYID.Count; j++) {
             fixdofs.Add(RollerYID[j] * 2 + 1);
         }
-        int num_fixedDofs = fixdofs.Count;
+        int num_fixedDofs = fixdofs.Distinct().Count();
         // free_dofs is built once; set changeSupports back to true after editing supports so it is
         // rebuilt.
         if (changeSupports) {

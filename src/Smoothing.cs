@@ -43,7 +43,7 @@ public class Smoothing
         new int[,] { { 1, 0 }, { 1, 2 } },//2
         new int[,] { { 0, 3 }, { 1, 2 } },//3
         new int[,] { { 2, 1 }, { 2, 3 } },//4
-        new int[,] { { 0, 3 }, { 0, 1 }, { 2, 1 }, { 2, 3 } },//5
+        new int[,] { { 0, 3 }, { 2, 3 }, { 0, 1 }, { 2, 1 } },//5
         new int[,] { { 2, 3 }, { 1, 0 } },//6
         new int[,] { { 0, 3 }, { 2, 3 } },//7
         new int[,] { { 3, 0 }, { 3, 2 } },//8
@@ -132,12 +132,14 @@ public class Smoothing
         for (int i = 0; i < SolidDomain.Count; i++)
         {
             flags[SolidDomain[i]] = 15;
+            num_faces[SolidDomain[i]] = 2;
         }
 
 
         for (int i = 0; i < VoidDomain.Count; i++)
         {
             flags[VoidDomain[i]] = 0;
+            num_faces[VoidDomain[i]] = 0;
         }
     }
 
