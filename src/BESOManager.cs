@@ -221,13 +221,13 @@ public class BESOManager : MonoBehaviour
 
         int max_nelemnts =  nelx * nely;
 
-        // Elements left of the first column or below the bottom row don't exist, and ids at or
-        // past nelx*nely fall outside the last column, so those are skipped.
+        // Elements left of the first column, below the bottom row or above the top row don't exist,
+        // and ids at or past nelx*nely fall outside the last column, so those are skipped.
         if (col > 0 && row > 0 && DL < max_nelemnts)
         {
             if (!SolidDomain.Contains(DL))    SolidDomain.Add(DL); 
         }
-        if (row > 0 && DR < max_nelemnts)
+        if (row > 0 && col < nely && DR < max_nelemnts)
         {  
             if (!SolidDomain.Contains(DR))    SolidDomain.Add(DR); 
         }
@@ -235,7 +235,7 @@ public class BESOManager : MonoBehaviour
         {
             if (!SolidDomain.Contains(UL))    SolidDomain.Add(UL); 
         }
-        if (UR < max_nelemnts)
+        if (col < nely && UR < max_nelemnts)
         {
             if (!SolidDomain.Contains(UR))    SolidDomain.Add(UR);
         }

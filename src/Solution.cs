@@ -197,6 +197,9 @@ public class Solution : MonoBehaviour
         // The running task is cancelled before the mesh and algorithm are rebuilt, so it cannot
         // keep writing into state that is being replaced.
         if (token.CanBeCanceled) tokenSource.Cancel();
+        // The loop does not watch the token; it ends once BESOManager.Reset has cleared
+        // gameManager.start, and is waited for here.
+        if (task != null) SpinWait.SpinUntil(() => task.IsCompleted);
         InitMesh();
         running = 0;
         iter_old = 0;
