@@ -72,8 +72,6 @@ namespace UnityEngine
     /// </summary>
     public sealed class Camera : Behaviour
     {
-        public bool orthographic { get; set; } = true;
-
         public float orthographicSize { get; set; } = 5;
 
         /// <summary>The first active, enabled camera of the scene.</summary>

@@ -73,11 +73,6 @@ namespace UnityEngine
         {
             return id;
         }
-
-        public override string ToString()
-        {
-            return name + " (" + GetType().FullName + ")";
-        }
     }
 
     public sealed class GameObject : Object
@@ -299,7 +294,7 @@ namespace UnityEngine
     }
 
     /// <summary>Position and scale in a parent chain; rotation is kept but not used in the maths.</summary>
-    public sealed class Transform : Component, IEnumerable
+    public sealed class Transform : Component
     {
         Transform parentTransform;
         readonly List<Transform> children = new List<Transform>();
@@ -321,11 +316,6 @@ namespace UnityEngine
         public Transform GetChild(int index)
         {
             return children[index];
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return children.ToArray().GetEnumerator();
         }
 
         public Vector3 position
