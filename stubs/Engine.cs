@@ -305,11 +305,7 @@ namespace UnityEngine
 
         public Quaternion rotation { get; set; } = new Quaternion(0, 0, 0, 1);
 
-        public Transform parent
-        {
-            get { return parentTransform; }
-            set { SetParent(value); }
-        }
+        public Transform parent => parentTransform;
 
         public int childCount => children.Count;
 
@@ -349,33 +345,18 @@ namespace UnityEngine
         /// <summary>Re-parents keeping the world position and scale, as Unity's default does.</summary>
         public void SetParent(Transform newParent)
         {
-            SetParent(newParent, true);
-        }
-
-        public void SetParent(Transform newParent, bool worldPositionStays)
-        {
             if (newParent == parentTransform)
             {
                 return;
-            }
-            for (Transform t = newParent; t != null; t = t.parentTransform)
-            {
-                if (t == this)
-                {
-                    throw new InvalidOperationException("A transform cannot be parented to its own descendant.");
-                }
             }
             Vector3 worldPosition = position;
             Vector3 worldScale = lossyScale;
             parentTransform?.children.Remove(this);
             parentTransform = newParent;
             newParent?.children.Add(this);
-            if (worldPositionStays)
-            {
-                Vector3 ps = newParent == null ? new Vector3(1, 1, 1) : newParent.lossyScale;
-                localScale = new Vector3(Div(worldScale.x, ps.x), Div(worldScale.y, ps.y), Div(worldScale.z, ps.z));
-                position = worldPosition;
-            }
+            Vector3 ps = newParent == null ? new Vector3(1, 1, 1) : newParent.lossyScale;
+            localScale = new Vector3(Div(worldScale.x, ps.x), Div(worldScale.y, ps.y), Div(worldScale.z, ps.z));
+            position = worldPosition;
             Engine.Refresh(gameObject);
         }
 
@@ -736,10 +717,6 @@ namespace UnityEngine
 
         internal static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            if (original == null)
-            {
-                throw new ArgumentException("The object to instantiate is null.");
-            }
             GameObject clone = CloneTree(original, null);
             clone.name = original.name + "(Clone)";
             clone.transform.localPosition = position;
@@ -896,10 +873,6 @@ namespace UnityEngine
             catch (TargetInvocationException e)
             {
                 Console.Error.WriteLine(type.Name + "." + message + ": " + e.InnerException);
-            }
-            catch (Exception e)
-            {
-                Console.Error.WriteLine(type.Name + "." + message + ": " + e);
             }
         }
     }

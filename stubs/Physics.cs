@@ -9,8 +9,7 @@ namespace UnityEngine
         public Ray(Vector3 origin, Vector3 direction)
         {
             this.origin = origin;
-            float length = (float)Math.Sqrt(direction.x * direction.x + direction.y * direction.y + direction.z * direction.z);
-            this.direction = length > 0 ? new Vector3(direction.x / length, direction.y / length, direction.z / length) : direction;
+            this.direction = direction;
         }
 
         public Vector3 origin { get; set; }
@@ -99,22 +98,11 @@ namespace UnityEngine
             Vector3 pos = collider.transform.position;
             Vector3 scale = collider.transform.lossyScale;
             var w = new double[vertices.Length * 3];
-            double[] min = { double.MaxValue, double.MaxValue, double.MaxValue };
-            double[] max = { double.MinValue, double.MinValue, double.MinValue };
             for (int i = 0; i < vertices.Length; i++)
             {
                 w[3 * i] = pos.x + (double)scale.x * vertices[i].x;
                 w[3 * i + 1] = pos.y + (double)scale.y * vertices[i].y;
                 w[3 * i + 2] = pos.z + (double)scale.z * vertices[i].z;
-                for (int k = 0; k < 3; k++)
-                {
-                    min[k] = Math.Min(min[k], w[3 * i + k]);
-                    max[k] = Math.Max(max[k], w[3 * i + k]);
-                }
-            }
-            if (!HitsBox(o, d, min, max, best))
-            {
-                return false;
             }
 
             bool found = false;
@@ -180,35 +168,6 @@ namespace UnityEngine
             hit.distance = (float)best;
             hit.point = new Vector3((float)(o[0] + d[0] * best), (float)(o[1] + d[1] * best), (float)(o[2] + d[2] * best));
             hit.textureCoord = texture;
-            return true;
-        }
-
-        /// <summary>Whether the ray meets the box (slightly grown) within maxDistance.</summary>
-        static bool HitsBox(double[] o, double[] d, double[] min, double[] max, double maxDistance)
-        {
-            double near = 0;
-            double far = maxDistance;
-            for (int k = 0; k < 3; k++)
-            {
-                double lo = min[k] - Eps;
-                double hi = max[k] + Eps;
-                if (Math.Abs(d[k]) < 1e-12)
-                {
-                    if (o[k] < lo || o[k] > hi)
-                    {
-                        return false;
-                    }
-                    continue;
-                }
-                double t1 = (lo - o[k]) / d[k];
-                double t2 = (hi - o[k]) / d[k];
-                near = Math.Max(near, Math.Min(t1, t2));
-                far = Math.Min(far, Math.Max(t1, t2));
-                if (near > far)
-                {
-                    return false;
-                }
-            }
             return true;
         }
 

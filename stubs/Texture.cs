@@ -27,10 +27,6 @@ namespace UnityEngine
 
         public Texture2D(int width, int height)
         {
-            if (width <= 0 || height <= 0)
-            {
-                throw new ArgumentException("Texture2D: width and height must be positive");
-            }
             this.width = width;
             this.height = height;
             pixels = new Color32[width * height];
@@ -39,10 +35,6 @@ namespace UnityEngine
         /// <summary>A view over the texture's own storage: writes change the texture.</summary>
         public NativeArray<T> GetRawTextureData<T>() where T : struct
         {
-            if (typeof(T) != typeof(Color32))
-            {
-                throw new NotSupportedException("GetRawTextureData: only Color32 is supported");
-            }
             return new NativeArray<T>((T[])(object)pixels);
         }
 
@@ -90,10 +82,6 @@ namespace UnityEngine
                 image = ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
             }
             catch (Exception)
-            {
-                return false;
-            }
-            if (image == null || image.Width <= 0 || image.Height <= 0)
             {
                 return false;
             }
