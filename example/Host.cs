@@ -11,10 +11,13 @@ using TMPro;
 
 /// <summary>
 /// The player's part: loads the first scene, runs frames, and turns typed lines into the user's
-/// clicks and edits. One frame runs after each line.
+/// clicks and edits. After each line frames run for a tenth of a second, about the shortest time
+/// between two clicks.
 /// </summary>
 public static class Host
 {
+    const int FramesPerLine = 6;
+
     static Stopwatch clock = Stopwatch.StartNew();
     static double lastFrame;
 
@@ -45,7 +48,7 @@ public static class Host
                 case "":
                     break;
                 case "set":
-                    Set(Find(words[1]), words[2]);
+                    Set(Find(words[1]), words.Length > 2 ? words[2] : "");
                     break;
                 case "mouse":
                     Engine.SetMouse(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture));
@@ -60,8 +63,8 @@ public static class Host
                     Engine.SetKey(Enum.Parse<KeyCode>(words[1]), words[2] == "down");
                     break;
                 case "frames":
-                    Frames(int.Parse(words[1]) - 1);
-                    break;
+                    Frames(int.Parse(words[1]));
+                    return;
                 case "print":
                     Console.WriteLine(Print(words[1]));
                     break;
@@ -78,7 +81,7 @@ public static class Host
             // As in the player, a failing call is logged and the frames go on.
             Console.WriteLine((e.InnerException ?? e).ToString());
         }
-        Frames(1);
+        Frames(FramesPerLine);
     }
 
     /// <summary>

@@ -190,10 +190,10 @@ public static class Scenes
         scoringSystem.Score_solB = MakeSlider("Score_solB", null);
         scoringSystem.Score_solC = MakeSlider("Score_solC", null);
         scoringSystem.Score_solD = MakeSlider("Score_solD", null);
-        scoringSystem.Separate_A = MakeToggle("Separate_A", scoringSystem.SeparateA);
-        scoringSystem.Separate_B = MakeToggle("Separate_B", scoringSystem.SeparateB);
-        scoringSystem.Separate_C = MakeToggle("Separate_C", scoringSystem.SeparateC);
-        scoringSystem.Separate_D = MakeToggle("Separate_D", scoringSystem.SeparateD);
+        scoringSystem.Separate_A = MakeToggle("Separate_A", scoringSystem.SeparateA, true);
+        scoringSystem.Separate_B = MakeToggle("Separate_B", scoringSystem.SeparateB, true);
+        scoringSystem.Separate_C = MakeToggle("Separate_C", scoringSystem.SeparateC, true);
+        scoringSystem.Separate_D = MakeToggle("Separate_D", scoringSystem.SeparateD, true);
 
         // Set conditions
         SetConditionsManager setConditionsManager = Add<SetConditionsManager>("SetConditionsManager");
@@ -315,9 +315,10 @@ public static class Scenes
         return slider;
     }
 
-    static Toggle MakeToggle(string name, UnityAction<bool> onValueChanged)
+    static Toggle MakeToggle(string name, UnityAction<bool> onValueChanged, bool isOn = false)
     {
         Toggle toggle = Add<Toggle>(name);
+        toggle.isOn = isOn;
         toggle.onValueChanged.AddListener(onValueChanged);
         return toggle;
     }

@@ -411,7 +411,7 @@ namespace UnityEngine
         static double lastFrameTime = -1;
         static string pendingScene;
         static bool building;
-        static GameObject hovered;
+        static readonly GameObject[] hovered = new GameObject[2];
 
         // Input given by the host since the last frame, and the state the current frame reads.
         static float mouseX;
@@ -483,7 +483,7 @@ namespace UnityEngine
             DropAll();
             pendingScene = null;
             building = false;
-            hovered = null;
+            Array.Clear(hovered);
             mouseX = 0;
             mouseY = 0;
             Array.Clear(held);
@@ -681,7 +681,7 @@ namespace UnityEngine
                 }
             }
             DropAll();
-            hovered = null;
+            Array.Clear(hovered);
 
             building = true;
             try
@@ -806,29 +806,38 @@ namespace UnityEngine
                     obj.destroyed = true;
                 }
             }
-            if (hovered != null && hovered.destroyed)
+            for (int k = 0; k < hovered.Length; k++)
             {
-                hovered = null;
+                if (hovered[k] != null && hovered[k].destroyed)
+                {
+                    hovered[k] = null;
+                }
             }
         }
 
-        /// <summary>Sends OnMouseExit and OnMouseEnter when the object under the mouse changes.</summary>
+        /// <summary>
+        /// Sends OnMouseExit and OnMouseEnter when the 3D or, apart from it, the 2D collider under
+        /// the mouse changes.
+        /// </summary>
         static void UpdateHover()
         {
-            GameObject now = Physics.ObjectUnderMouse();
-            GameObject before = hovered;
-            if (ReferenceEquals(now, before))
+            GameObject[] now = Physics.ObjectsUnderMouse();
+            for (int k = 0; k < hovered.Length; k++)
             {
-                return;
-            }
-            hovered = now;
-            if (before != null)
-            {
-                SendToObject(before, "OnMouseExit");
-            }
-            if (now != null)
-            {
-                SendToObject(now, "OnMouseEnter");
+                GameObject before = hovered[k];
+                if (ReferenceEquals(now[k], before))
+                {
+                    continue;
+                }
+                hovered[k] = now[k];
+                if (before != null)
+                {
+                    SendToObject(before, "OnMouseExit");
+                }
+                if (now[k] != null)
+                {
+                    SendToObject(now[k], "OnMouseEnter");
+                }
             }
         }
 

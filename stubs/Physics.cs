@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): rays against the triangles of MeshColliders, and the
-// test that finds the object under the mouse. Rotation is ignored; scale then position, parents included.
+// tests that find the objects under the mouse, 3D and 2D apart. Rotation is ignored; scale then
+// position, parents included.
 using System;
 
 namespace UnityEngine
@@ -172,25 +173,24 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// The object nearest the camera among the MeshColliders hit by the mouse ray and the
-        /// BoxCollider2Ds whose box holds the mouse's world point; null when there is none.
+        /// Under the mouse, as Unity tracks the two apart: the nearest MeshCollider hit by the mouse
+        /// ray ([0]) and the nearest BoxCollider2D whose box holds the mouse's world point ([1]).
         /// </summary>
-        internal static GameObject ObjectUnderMouse()
+        internal static GameObject[] ObjectsUnderMouse()
         {
+            var under = new GameObject[2];
             Camera cam = Camera.main;
             if (cam == null)
             {
-                return null;
+                return under;
             }
             Ray ray = cam.ScreenPointToRay(Input.mousePosition);
-            GameObject under = null;
-            double nearest = double.PositiveInfinity;
             if (Cast(ray.origin, ray.direction, float.PositiveInfinity, out RaycastHit hit))
             {
-                under = hit.transform.gameObject;
-                nearest = hit.distance;
+                under[0] = hit.transform.gameObject;
             }
             Vector3 m = ray.origin;
+            double nearest = double.PositiveInfinity;
             foreach (GameObject go in Engine.Objects)
             {
                 if (!go.activeInHierarchy || go.destroyed)
@@ -207,7 +207,7 @@ namespace UnityEngine
                 double depth = p.z - m.z;
                 if (Math.Abs(m.x - p.x) <= Math.Abs(s.x) / 2 && Math.Abs(m.y - p.y) <= Math.Abs(s.y) / 2 && depth >= 0 && depth < nearest)
                 {
-                    under = go;
+                    under[1] = go;
                     nearest = depth;
                 }
             }

@@ -26,7 +26,7 @@ public class ConditionsTests : Session
     static void RightClick(int i, int j)
     {
         Point(i, j);
-        Type("press 1", "release 1", "frames 2");
+        Type("press 1", "release 1");
     }
 
     static void EnterLoad(string x, string y)

@@ -61,8 +61,7 @@ public class DrawTests : Session
         Open("MultiSolution");
         BrushSystem brushSystem = Get<BrushSystem>("BrushSystem");
         // Drawing weight 0, so only the domains can keep the squares solid or void.
-        // The reset that CheckParas starts takes two frames; a user's next click comes later.
-        Type("ParametersManager.OpenPanel", "set drawing_weight_Sld 0", "ParametersManager.CheckParas", "frames 2", "BrushSystem.OpenDrawingPanel");
+        Type("ParametersManager.OpenPanel", "set drawing_weight_Sld 0", "ParametersManager.CheckParas", "BrushSystem.OpenDrawingPanel");
         Point(18, 58);
         Type("press 0");
         for (int u = 22; u <= 34; u += 4)

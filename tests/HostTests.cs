@@ -45,4 +45,27 @@ public class HostTests : Session
         BESO beso = besoManager.SolutionA._BESO;
         Assert.InRange(beso.Xe.Count(x => x == 1.0) / (double)beso.N, besoManager.vf - 0.01, besoManager.vf + 0.01);
     }
+
+    [Fact]
+    public void ClicksReachTheGridBesideAMarkerAndTheMarkerItself()
+    {
+        Open("MultiSolution");
+        // Vertices (31, 10) and (31, 11) lie under the default load's marker at (32, 10).
+        Type("SetConditionsManager.OpenPanel", "SetConditionsManager.SetFixSupports",
+            "mouse 1362.5 450", "press 0", "release 0", "mouse 1362.5 487.5", "press 0", "release 0");
+        Assert.Equal("Supports Number: 23", Get<Text>("text_Supports").text);
+
+        Type("press 1", "release 1");
+        Assert.Empty(Get<BCMesh>("BCMesh").force_ID);
+    }
+
+    [Fact]
+    public void AConfirmFollowedAtOnceByAnotherPanelKeepsItsSettings()
+    {
+        Open("MultiSolution");
+        Type("ParametersManager.OpenPanel", "ParametersManager.CheckParas", "OptionsManager.OpenOptionsPanel", "set Seed_SldA 5", "OptionsManager.CheckOptions");
+        RunToEnd();
+
+        Assert.Equal(5, besoManager.SolutionA._BESO.Seed);
+    }
 }

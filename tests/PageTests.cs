@@ -48,7 +48,7 @@ public class PageTests : Session
             Host.Frames(1);
         }
         int before = solution._BESO.iter;
-        Type("BESOManager.Pause", "frames 5");
+        Type("BESOManager.Pause");
         int paused = solution._BESO.iter;
         Type("frames 10");
         Assert.Equal(paused, solution._BESO.iter);
@@ -70,7 +70,7 @@ public class PageTests : Session
     {
         Open("MultiSolution");
         RunToEnd();
-        Type("BESOManager.Reset", "frames 5");
+        Type("BESOManager.Reset");
 
         foreach (string letter in new[] { "A", "B", "C", "D" })
         {
@@ -93,7 +93,7 @@ public class PageTests : Session
     {
         Open("MultiSolution");
         RunToEnd();
-        Type("mouse 400 675", "frames 2");
+        Type("mouse 400 675");
 
         BESO beso = besoManager.SolutionA._BESO;
         string[] shown = Get<TextMeshPro>("InfoA").text.Split('\n');
@@ -105,7 +105,7 @@ public class PageTests : Session
         Assert.Equal("Random Seed: " + besoManager.seedArray[0], shown[4]);
         Assert.True(beso.iter > 0);
 
-        Type("mouse 5 5", "frames 2");
+        Type("mouse 5 5");
         Assert.False(InfoShown("A"));
     }
 
@@ -113,19 +113,19 @@ public class PageTests : Session
     public void InfoPanelLocksToolbarAndSolutionsUntilClosed()
     {
         Open("MultiSolution");
-        Type("InfoManager.OpenPanel", "frames 5");
+        Type("InfoManager.OpenPanel");
         foreach (string name in Toolbar)
         {
             Assert.False(Get<Button>(name).interactable, name);
         }
-        Type("mouse 400 675", "frames 2");
+        Type("mouse 400 675");
         Assert.False(InfoShown("A"));
         Assert.False(Get<MeshRenderer>("NameA").enabled);
 
-        Type("mouse 5 5", "InfoManager.ClosePanel", "frames 2");
+        Type("mouse 5 5", "InfoManager.ClosePanel");
         Assert.True(Get<Button>("RunBtn").interactable);
         Assert.True(Get<Button>("ParasBtn").interactable);
-        Type("mouse 400 675", "frames 2");
+        Type("mouse 400 675");
         Assert.True(InfoShown("A"));
     }
 

@@ -53,7 +53,7 @@ public class PanelTests : Session
     public void OptionsReachTheNextRunAndCancelRestoresThem()
     {
         Open("MultiSolution");
-        Type("OptionsManager.OpenOptionsPanel", "set Option_Smoothing true", "set Seed_SldB 7", "set Penalty_Sld 30", "OptionsManager.CheckOptions", "frames 2");
+        Type("OptionsManager.OpenOptionsPanel", "set Option_Smoothing true", "set Seed_SldB 7", "set Penalty_Sld 30", "OptionsManager.CheckOptions");
 
         Assert.True(besoManager.smoothing);
         Assert.Equal(new[] { 0, 7, 32, 41 }, besoManager.seedArray);
@@ -73,7 +73,7 @@ public class PanelTests : Session
     public void SmoothedRunShowsContourMeshesOfTheTargetArea()
     {
         Open("MultiSolution");
-        Type("OptionsManager.OpenOptionsPanel", "set Option_Smoothing true", "OptionsManager.CheckOptions", "frames 2");
+        Type("OptionsManager.OpenOptionsPanel", "set Option_Smoothing true", "OptionsManager.CheckOptions");
         RunToEnd();
 
         foreach (string letter in new[] { "A", "B", "C", "D" })
@@ -110,7 +110,7 @@ public class PanelTests : Session
         Assert.Equal(new double[] { 8, 0, 0, 0 }, besoManager.Scores);
 
         // Run reads the weights on its first frame: 1 + 0.1 * 8 * Xe for A, 1 for the others.
-        Type("BESOManager.Reset", "BESOManager.Run", "frames 2");
+        Type("BESOManager.Reset", "BESOManager.Run");
         double[] weights = besoManager.SolutionA._BESO.scored_w;
         for (int i = 0; i < xe.Length; i++)
         {
