@@ -459,6 +459,14 @@ public class BCMesh : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Drops a load line that was collected but not confirmed.
+    /// </summary>
+    public void SetLoadCancel() {
+        multiSelected = false;
+        multiLoads = new List<int>();
+    }
+
     void SetRollerXSupports() {
         if (!rollerX_ID.Contains(curID) && curID >= 0 && curID <= mesh.vertices.Length) {
             rollerX_ID.Add(curID);

@@ -63,7 +63,6 @@ public class BrushSystem : MonoBehaviour
 
     public void OpenDrawingPanel()
     {
-        elem_weights = new double[besoManager.nelx * besoManager.nely];
         drawMesh.Drawing = false; 
 
         gameManager.active_Btns = false;
@@ -87,7 +86,6 @@ public class BrushSystem : MonoBehaviour
 
         drawMesh.update = true;
 
-        elem_weights = new double[besoManager.nelx * besoManager.nely];
         // Reloads the starting layout from SolutionA only when nothing was applied earlier or the
         // resolution changed. Otherwise the last applied painting is kept.
         if (besoManager.recorded_Texture == null || gameManager.res_changed)

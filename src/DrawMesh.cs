@@ -150,9 +150,10 @@ public class DrawMesh : MonoBehaviour
             var Target = hit.textureCoord;
             var u = Mathf.FloorToInt(Target.x * texture.width);
             var v = Mathf.FloorToInt(Target.y * texture.height);
-            // While the button is held, the brush is applied only when the hit pixel changes.
-            // Otherwise CalWeight would keep blending the same spot on every frame.
-            if (recordedPos.x != u || recordedPos.y != v)
+            // A new press always stamps. While the button is held, the brush is applied only when
+            // the hit pixel changes. Otherwise CalWeight would keep blending the same spot on
+            // every frame.
+            if (Input.GetMouseButtonDown(0) || recordedPos.x != u || recordedPos.y != v)
             {
                 DrawingEvent(u, v);
                 recordedPos = new Vector2(u, v);

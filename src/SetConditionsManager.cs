@@ -15,6 +15,7 @@ public class SetConditionsManager : MonoBehaviour
     private List<int> recorded_RollerYID = new List<int>(); 
     private List<int> recorded_ForceID = new List<int>(); 
     private List<Vector2> recorded_ForceVec = new List<Vector2>();
+    private List<int> recorded_SolidDomain = new List<int>();
 
     [Header("GameObjects")]
     public GameObject SetConditionsPanel;
@@ -66,6 +67,8 @@ public class SetConditionsManager : MonoBehaviour
 
         recorded_ForceVec = besoManager.defaultForceVec.GetRange(0, besoManager.defaultForceVec.Count);
 
+        recorded_SolidDomain = besoManager.SolidDomain.GetRange(0, besoManager.SolidDomain.Count);
+
 
     }
 
@@ -111,7 +114,7 @@ public class SetConditionsManager : MonoBehaviour
 
     public void CancelPanel()
     {
-        // Only the defaults are restored here. The ibeso lists are left as they are.
+        // Only the defaults and SolidDomain are restored here. The ibeso lists are left as they are.
         besoManager.defaultFixedID = recorded_FixedID;
 
         besoManager.defaultRollerXID = recorded_RollerXID;
@@ -121,6 +124,8 @@ public class SetConditionsManager : MonoBehaviour
         besoManager.defaultForceID = recorded_ForceID;
 
         besoManager.defaultForceVec = recorded_ForceVec;
+
+        besoManager.SolidDomain = recorded_SolidDomain;
 
         gameManager.active_Btns = true;
 
@@ -187,6 +192,7 @@ public class SetConditionsManager : MonoBehaviour
     public void SetLoadCancel()
     {
         SetLoadPanel.SetActive(false);
+        bcMesh.SetLoadCancel();
 
         bcMesh.pause = false;
     }

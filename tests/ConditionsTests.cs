@@ -92,4 +92,25 @@ public class ConditionsTests : Session
         Assert.Equal(new[] { new Vector2(0, -1), new Vector2(0, -3) }, bcMesh.force_Vec);
         Assert.Equal(new[] { 629, 630, 479, 499 }, besoManager.SolidDomain);
     }
+
+    [Fact]
+    public void CancellingPutsBackTheSolidDomainAndDropsAPendingLoadLine()
+    {
+        Open("MultiSolution");
+        Type("SetConditionsManager.OpenPanel", "SetConditionsManager.ClearSetting", "SetConditionsManager.SetLoads");
+        Click(16, 0);
+        EnterLoad("0", "-1");
+        Type("SetConditionsManager.CancelPanel", "BESOManager.Reset");
+        Assert.Equal(new[] { 629, 630 }, besoManager.ibeso.NonVoidDomain);
+
+        BCMesh bcMesh = Get<BCMesh>("BCMesh");
+        Type("SetConditionsManager.OpenPanel", "SetConditionsManager.SetLoads");
+        Click(20, 20);
+        Type("SetConditionsManager.SetLoadCancel");
+        ShiftClick(24, 20);
+        Type("SetConditionsManager.SetLoadCancel");
+        Click(10, 15);
+        EnterLoad("0", "-1");
+        Assert.Equal(new[] { 682, 10 * 21 + 15 }, bcMesh.force_ID);
+    }
 }

@@ -153,4 +153,32 @@ public class DrawTests : Session
             }
         }
     }
+
+    [Fact]
+    public void OpeningAndCancellingKeepsTheAppliedWeights()
+    {
+        Open("MultiSolution");
+        BrushSystem brushSystem = Get<BrushSystem>("BrushSystem");
+        Type("BrushSystem.OpenDrawingPanel");
+        Stamp(40, 40);
+        Type("BrushSystem.CheckPanel");
+        double[] applied = (double[])brushSystem.elem_weights.Clone();
+        Assert.Contains(applied, w => w > 0);
+
+        Type("BrushSystem.OpenDrawingPanel", "BrushSystem.CancelPanel");
+        Assert.Equal(applied, brushSystem.elem_weights);
+    }
+
+    [Fact]
+    public void ANewPressOnTheLastStampStampsAgain()
+    {
+        Open("MultiSolution");
+        Type("BrushSystem.OpenDrawingPanel", "BrushSystem.NonSolidDomainMode");
+        Stamp(10, 70);
+        Type("BrushSystem.ErasureMode");
+        Stamp(10, 70);
+        Type("BrushSystem.CheckPanel");
+
+        Assert.Empty(besoManager.VoidDomain);
+    }
 }
