@@ -337,7 +337,9 @@ public class BESO
     public void GetNodalSensitivity()
 	{
         // Each element adds its sensitivity to its four corner nodes; nodes are column-major with
-        // nely + 1 per column.
+        // nely + 1 per column. Both sums start from zero on every iteration.
+        Array.Clear(dc_nd);
+        Array.Clear(valance);
         for (int i = 0; i < nelx; i++) {
             for (int j = 0; j < nely; j++) {
                 dc_nd[i * (nely + 1) + j] += dc[i * nely + j];

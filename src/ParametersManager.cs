@@ -107,9 +107,10 @@ public class ParametersManager : MonoBehaviour
         drawing_weight_Sld.GetComponentInChildren<Text>().text = recorded_drawing_w.ToString();
 
         // These are cleared after every slider has been synced, so flags raised by that syncing
-        // are dropped and only later user edits count as a resolution change.
+        // are dropped and only later user edits count as a resolution or scoring weight change.
         gameManager.res_changed = false;
         changed_Res = false;
+        changed_scoreW = false;
     }
 
     /// <summary>

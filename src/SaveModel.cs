@@ -328,9 +328,9 @@ public class SaveModel
                 ObjText.Append(" ");
                 ObjText.Append((triangles[i * 3] + 1).ToString());
                 ObjText.Append(" ");
-                ObjText.Append((triangles[i * 3] + 1 + 1).ToString());
+                ObjText.Append((triangles[i * 3 + 1] + 1).ToString());
                 ObjText.Append(" ");
-                ObjText.Append((triangles[i * 3] + 2 + 1).ToString());
+                ObjText.Append((triangles[i * 3 + 2] + 1).ToString());
                 ObjText.AppendLine();
             }
         }

@@ -80,12 +80,12 @@ public class Smoothing
 
     /// <summary>
     /// Values is kept by reference, so Unitization rescales the caller's array in place. The
-    /// threshold is scaled by 0.02, so 25 becomes 0.5.
+    /// threshold is on the scale of the values, the nodal sensitivities.
     /// </summary>
     public void UpdateValues(double[] values, double isovalue)
     {
         Values = values;
-        this.isovalue = isovalue * 0.02;
+        this.isovalue = isovalue;
     }
 
     /// <summary>

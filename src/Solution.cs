@@ -200,11 +200,12 @@ public class Solution : MonoBehaviour
         // The loop does not watch the token; it ends once BESOManager.Reset has cleared
         // gameManager.start, and is waited for here.
         if (task != null) SpinWait.SpinUntil(() => task.IsCompleted);
+        // As in Start, the algorithm comes first: InitMesh reads its vf.
+        InitAlgorithm();
         InitMesh();
         running = 0;
         iter_old = 0;
         finished = false;
-        InitAlgorithm();
         status = BESOStatus.Reset;
         saved = false;
     }
@@ -290,6 +291,9 @@ public class Solution : MonoBehaviour
             {
                 if (_BESO.convergence && _BESO.iter == iter_old)
                 {
+                    // The mesh shown at the last iteration may predate its design, so it is
+                    // refreshed from the final one.
+                    UpdateMesh();
                     status = BESOStatus.Stop;
                     finished = true;
                     if (besoManager.DebugMode) Debug.Log(_BESO.optInfo);
@@ -391,7 +395,7 @@ public class Solution : MonoBehaviour
                         while (status == BESOStatus.Run && a > tolerance && curIter < maxIter)
                         {
                             temp = (double)(highest + lowest) * 0.5;
-                            smoothing.UpdateValues(dc_nd, isovalue);
+                            smoothing.UpdateValues(dc_nd, temp);
                             smoothing.ComputeMarchingSquares();
                             currentArea = MeshMethods.GetMeshArea(smoothing.Vertices, smoothing.Faces);
 
@@ -408,6 +412,9 @@ public class Solution : MonoBehaviour
                                 smoothing.UpdateValues(dc_nd, lowest);
                                 smoothing.ComputeMarchingSquares();
                                 double area_minvalue = MeshMethods.GetMeshArea(smoothing.Vertices, smoothing.Faces);
+                                // The smoothing keeps the contour at temp, the one measured.
+                                smoothing.UpdateValues(dc_nd, temp);
+                                smoothing.ComputeMarchingSquares();
 
                                 double tt3 = targetArea + solidArea;
 
@@ -425,7 +432,7 @@ public class Solution : MonoBehaviour
                             }
                             else
                             {
-                                if (currentArea - targetArea > 0)
+                                if (currentArea - targetArea - solidArea > 0)
                                 {
                                     lowest = temp;
                                 }

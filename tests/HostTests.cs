@@ -33,14 +33,23 @@ public class HostTests : Session
     public void RunFinishesAllFourSolutions()
     {
         Open("MultiSolution");
+        // Frames as fast as they go, so the solvers lag them.
+        Application.targetFrameRate = -1;
         RunToEnd();
 
         Assert.True(Get<Button>("ScoreBtn").interactable);
         Assert.True(gameManager.allowSave);
         foreach (string letter in new[] { "A", "B", "C", "D" })
         {
-            Assert.True(Get<Solution>("Solution" + letter).finished);
-            Assert.Contains(Get<MeshFilter>("DesignMesh" + letter).mesh.triangles, index => index != 0);
+            Solution solution = Get<Solution>("Solution" + letter);
+            Assert.True(solution.finished);
+            // The shown and saved mesh has a cell's two triangles exactly where the final design is solid.
+            Assert.Same(solution.designMesh, Get<MeshFilter>("DesignMesh" + letter).mesh);
+            int[] triangles = solution.designMesh.triangles;
+            for (int e = 0; e < solution._BESO.N; e++)
+            {
+                Assert.Equal(solution._BESO.Xe[e] == 1, triangles[6 * e] != 0);
+            }
         }
         BESO beso = besoManager.SolutionA._BESO;
         Assert.InRange(beso.Xe.Count(x => x == 1.0) / (double)beso.N, besoManager.vf - 0.01, besoManager.vf + 0.01);

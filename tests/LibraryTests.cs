@@ -80,7 +80,7 @@ public class LibraryTests : Session, IDisposable
         Mesh mesh = new Mesh();
         mesh.vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(1, 1, 0), new Vector3(0, 0, 0), new Vector3(1, 1, 0), new Vector3(0, 1, 0) };
         mesh.triangles = new[] { 0, 1, 2, 3, 4, 5 };
-        SaveModel save = new SaveModel(new BESO { convergence = true }, mesh, 1, 75, 14, dir, false);
+        SaveModel save = new SaveModel(new BESO { convergence = true }, mesh, 1, 75, 14, dir, true);
         save.WriteObj(false);
         List<string> plain = Faces(dir + "Model_B.obj");
         save.WriteObj(true);

@@ -70,10 +70,26 @@ public class PanelTests : Session
     }
 
     [Fact]
+    public void ApplyingParametersWithNothingMovedKeepsTheScoreWeights()
+    {
+        Open("MultiSolution");
+        RunToEnd();
+        Type("ScoringSystem.OpenScoringPanel", "set Score_solA 10", "ScoringSystem.CheckScoring",
+            "ParametersManager.OpenPanel", "set scoring_weight_Sld 0.5", "ParametersManager.CheckParas");
+        RunToEnd();
+        double[,] weights = (double[,])besoManager.omega_s.Clone();
+
+        Type("ParametersManager.OpenPanel", "ParametersManager.CheckParas");
+        Assert.Equal(weights, besoManager.omega_s);
+    }
+
+    [Fact]
     public void SmoothedRunShowsContourMeshesOfTheTargetArea()
     {
         Open("MultiSolution");
-        Type("OptionsManager.OpenOptionsPanel", "set Option_Smoothing true", "OptionsManager.CheckOptions");
+        // The volume fraction is set after smoothing is on, so the reset it starts sets the target.
+        Type("OptionsManager.OpenOptionsPanel", "set Option_Smoothing true", "set Seed_SldA 5", "set Seed_SldB 6", "set Seed_SldC 7", "set Seed_SldD 8",
+            "OptionsManager.CheckOptions", "ParametersManager.OpenPanel", "set Vf_Sld 0.45", "ParametersManager.CheckParas");
         RunToEnd();
 
         foreach (string letter in new[] { "A", "B", "C", "D" })
@@ -83,12 +99,17 @@ public class PanelTests : Session
             Vector3[] grid = MeshMethods.GenMesh(32, 20, map, MeshMethods.GetMeshSize(32, 20, map)).vertices;
             Assert.Contains(mesh.vertices, v => grid.All(g => (g - v).magnitude > 1e-4));
 
-            // Solution's areas: the target volume plus the solid domain, within twice its tolerance.
+            // Solution's areas: the target volume plus the solid domain, within its tolerance.
+            Solution solution = Get<Solution>("Solution" + letter);
             double cell = MeshMethods.GetMeshSize(32, 20, map) * MeshMethods.GetMeshSize(32, 20, map);
-            double target = (besoManager.vf * 640 + besoManager.SolidDomain.Count) * cell;
-            double slack = 2 * Get<Solution>("Solution" + letter).tolerance * 640 * cell;
+            double target = (0.45 * 640 + besoManager.SolidDomain.Count) * cell;
             double area = MeshMethods.GetMeshArea(mesh.vertices, mesh.triangles);
-            Assert.True(Math.Abs(area - target) <= slack, letter + ": area " + area + ", target " + target);
+            Assert.True(Math.Abs(area - target) <= solution.tolerance * 640 * cell, letter + ": area " + area + ", target " + target);
+
+            // The contour shown is the one at the search's last isovalue.
+            solution.smoothing.UpdateValues(solution._BESO.dc_nd, solution.temp);
+            solution.smoothing.ComputeMarchingSquares();
+            Assert.Equal(area, MeshMethods.GetMeshArea(solution.smoothing.Vertices, solution.smoothing.Faces), 9);
         }
     }
 

@@ -141,7 +141,7 @@ public class RuleTests
     }
 
     // Marching squares over unit cells, node values column-major as GenQuads numbers them,
-    // isovalue 0.25 (UpdateValues scales by 0.02). Returns the triangle areas.
+    // isovalue 0.25. Returns the triangle areas.
     static List<double> March(int nelx, int nely, double[] values, List<int> solid, List<int> voids)
     {
         Vector3[] nodes = new Vector3[(nelx + 1) * (nely + 1)];
@@ -153,7 +153,7 @@ public class RuleTests
             }
         }
         Smoothing s = new Smoothing(MeshMethods.GenQuads(nelx, nely), nodes, solid, voids);
-        s.UpdateValues(values, 12.5);
+        s.UpdateValues(values, 0.25);
         s.ComputeMarchingSquares();
         Assert.Equal(0, s.Faces.Length % 3);
         List<double> areas = new List<double>();

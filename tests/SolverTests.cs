@@ -64,6 +64,27 @@ public class SolverTests
         Assert.All(beso.NonVoidDomain, e => Assert.Equal(1.0, beso.Xe[e]));
         Assert.All(beso.NonSolidDomain, e => Assert.Equal(beso.Xmin, beso.Xe[e]));
         Assert.True(beso.HistoryC.Last() > beso.HistoryC.First());
+
+        // Each node holds the mean of the last iteration's sensitivities of the elements it touches.
+        for (int i = 0; i <= beso.nelx; i++)
+        {
+            for (int j = 0; j <= beso.nely; j++)
+            {
+                double sum = 0;
+                int count = 0;
+                for (int e = 0; e < 4; e++)
+                {
+                    int ei = i - e / 2;
+                    int ej = j - e % 2;
+                    if (ei >= 0 && ei < beso.nelx && ej >= 0 && ej < beso.nely)
+                    {
+                        sum += beso.dc[ei * beso.nely + ej];
+                        count++;
+                    }
+                }
+                Assert.Equal(sum / count, beso.dc_nd[i * (beso.nely + 1) + j], 1e-9 * Math.Abs(sum / count));
+            }
+        }
     }
 
     [Fact]
