@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Text;
+using System.Globalization;
 
 
 public class BESO
@@ -224,6 +225,7 @@ public class BESO
         C = new double[N];
         dc_old = new double[N];
         dc_nd = new double[(nelx + 1) * (nely + 1)];
+        valance = new int[dc_nd.Length];
         Xe = new double[N];
         // The design starts fully solid.
         Xe = Xe.Select(p => 1.0).ToArray();
@@ -286,16 +288,16 @@ public class BESO
             // values.
             dc_old = (double[])dc.Clone();
             stopwatch.Stop();
-            stopwatch.Restart();
             optInfo.Append("Flt:" + stopwatch.Elapsed.TotalMilliseconds.ToString() + "\n");
+            stopwatch.Restart();
             stopwatch.Restart();
             ADD_DEL(vol);
             stopwatch.Stop();
+            optInfo.Append("ADD & DEL:" + stopwatch.Elapsed.TotalMilliseconds.ToString() + "\n");
             stopwatch.Restart();
             GetNodalSensitivity();
             stopwatch.Stop();
             optInfo.Append("Cal dc_node:" + stopwatch.Elapsed.TotalMilliseconds.ToString() + "\n");
-            optInfo.Append("ADD & DEL:" + stopwatch.Elapsed.TotalMilliseconds.ToString() + "\n");
             stopwatch.Restart();
             if (iter > 10) {
                 double sum1 = 0;
@@ -318,9 +320,9 @@ public class BESO
             optInfo.Append("Compliance: " + Compliance.ToString() + "\n");
             optInfo.Append("Change: " + delta.ToString() + "\n\n");
             outputInfo.Append("Iteration," + iter.ToString() + "\n");
-            outputInfo.Append("Volume," + vol.ToString() + "\n");
-            outputInfo.Append("Compliance," + Compliance.ToString() + "\n");
-            outputInfo.Append("Change," + delta.ToString() + "\n");
+            outputInfo.Append("Volume," + vol.ToString(CultureInfo.InvariantCulture) + "\n");
+            outputInfo.Append("Compliance," + Compliance.ToString(CultureInfo.InvariantCulture) + "\n");
+            outputInfo.Append("Change," + delta.ToString(CultureInfo.InvariantCulture) + "\n");
             info= "Iter: " + iter.ToString() + ", Volume: " + vol.ToString() + ", Compliance: " + Compliance.ToString() + ", Change: " + delta.ToString();
         }
         else
@@ -362,9 +364,8 @@ public class BESO
 
     public void PreFlt()
 	{
-        // R is the floored radius, and weights are R minus the centre distance; with rmin = 1.5, R
-        // = 1, so direct neighbours at distance 1 get weight 0 and only the element itself gets
-        // weight 1.
+        // R is the floored radius, which bounds the window, and weights are rmin minus the centre
+        // distance; with rmin = 1.5, R = 1, so direct neighbours at distance 1 get weight 0.5.
         int R = (int)Math.Floor(rmin);
         // Sized for a full (2R+1)^2 window per element; border elements fill fewer entries, so
         // only the first cc triplets are used.
@@ -385,7 +386,7 @@ public class BESO
                 for (int k = kk1; k < kk2; k++) {
                     for (int l = ll1; l < ll2; l++) {
                         int col = k * nely + l + 1;
-                        double fac = Math.Max(0.0, R - Math.Sqrt(((i - k) * (i - k) + (j - l) * (j - l))));
+                        double fac = Math.Max(0.0, rmin - Math.Sqrt(((i - k) * (i - k) + (j - l) * (j - l))));
                         ih[cc] = row - 1;
                         jh[cc] = col - 1;
                         vh[cc] = fac;

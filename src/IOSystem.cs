@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.Events;
 using OxOD;
@@ -302,14 +303,14 @@ public class IOSystem : MonoBehaviour
     /// <summary>
     /// Reads a line-based "Key,value" file as written by SaveModel.WriteBESOModel. Unmatched lines,
     /// such as section headers, are ignored. A missing file changes nothing. Numbers are parsed
-    /// with the current culture, the same one ToString used when writing them. A malformed value
+    /// with the invariant culture, the same one SaveModel wrote them with. A malformed value
     /// throws.
     /// </summary>
     public void ReadBESOModel(string path)
     {
         if (System.IO.File.Exists(path))
         {
-            StreamReader stream = new StreamReader(path);
+            using StreamReader stream = new StreamReader(path);
             while (!stream.EndOfStream)
             {
                 string line = stream.ReadLine();
@@ -326,17 +327,17 @@ public class IOSystem : MonoBehaviour
                 if (line.StartsWith("Rmin,"))
                 {
                     string[] splits = line.Split(',');
-                    besoManager.rmin = Double.Parse(splits[1]);
+                    besoManager.rmin = Double.Parse(splits[1], CultureInfo.InvariantCulture);
                 }
                 if (line.StartsWith("Vf,"))
                 {
                     string[] splits = line.Split(',');
-                    besoManager.vf = Double.Parse(splits[1]);
+                    besoManager.vf = Double.Parse(splits[1], CultureInfo.InvariantCulture);
                 }
                 if (line.StartsWith("Ert,"))
                 {
                     string[] splits = line.Split(',');
-                    besoManager.ert = Double.Parse(splits[1]);
+                    besoManager.ert = Double.Parse(splits[1], CultureInfo.InvariantCulture);
                 }
                 if (line.StartsWith("Smoothing,"))
                 {
@@ -360,17 +361,17 @@ public class IOSystem : MonoBehaviour
                 if (line.StartsWith("LambdaE,"))
                 {
                     string[] splits = line.Split(',');
-                    besoManager.lambda_e = Double.Parse(splits[1]);
+                    besoManager.lambda_e = Double.Parse(splits[1], CultureInfo.InvariantCulture);
                 }
                 if (line.StartsWith("LambdaS,"))
                 {
                     string[] splits = line.Split(',');
-                    besoManager.lambda_s = Double.Parse(splits[1]);
+                    besoManager.lambda_s = Double.Parse(splits[1], CultureInfo.InvariantCulture);
                 }
                 if (line.StartsWith("LambdaD,"))
                 {
                     string[] splits = line.Split(',');
-                    besoManager.lambda_d = Double.Parse(splits[1]);
+                    besoManager.lambda_d = Double.Parse(splits[1], CultureInfo.InvariantCulture);
                 }
 
                 // A list header "Name,count" is followed by exactly count lines. They are consumed
@@ -395,7 +396,7 @@ public class IOSystem : MonoBehaviour
                     {
                         // Each force line holds "x,y".
                         string[] temp = stream.ReadLine().Split(',');
-                        ForceVec.Add(new Vector2(float.Parse(temp[0]), float.Parse(temp[1])));
+                        ForceVec.Add(new Vector2(float.Parse(temp[0], CultureInfo.InvariantCulture), float.Parse(temp[1], CultureInfo.InvariantCulture)));
                     }
                     besoManager.defaultForceVec = ForceVec;
                 }
@@ -476,11 +477,16 @@ public class IOSystem : MonoBehaviour
         NativeArray<Color32> TargetColor = besoManager.recorded_Texture.GetRawTextureData<Color32>();
         for (int i = 0; i < SourceColor.Length; i++)
         {
+            // Both textures are row-major; pixels of a larger image that fall outside the model's
+            // texture are left out.
+            int x = i % texture.width, y = i / texture.width;
+            if (x >= besoManager.recorded_Texture.width || y >= besoManager.recorded_Texture.height) continue;
             // A PNG loaded by LoadImage is ARGB32, so Color32 fields read from its raw bytes are
             // shifted by one: .r holds alpha, .g red, and so on. The new texture uses the
             // constructor's default RGBA32, so the bytes are rotated back into RGBA order.
-            TargetColor[i] = new Color32(SourceColor[i].g, SourceColor[i].b, SourceColor[i].a, SourceColor[i].r);
+            TargetColor[x + y * besoManager.recorded_Texture.width] = new Color32(SourceColor[i].g, SourceColor[i].b, SourceColor[i].a, SourceColor[i].r);
         }
+        Destroy(texture);
         // Apply uploads the changed raw data. Without it the texture would not show the loaded
         // colours.
         besoManager.recorded_Texture.Apply();

@@ -4,6 +4,7 @@ using System.Text;
 using UnityEngine;
 using Unity.Collections;
 using System.Diagnostics;
+using System.Globalization;
 
 /// <summary>
 /// Writes the result files of one converged solution into a folder. Each file name carries the
@@ -133,6 +134,7 @@ public class SaveModel
             byte[] bytes = texture.EncodeToPNG();
             File.WriteAllBytes(path + "Texture_w.png", bytes);
         }
+        UnityEngine.Object.Destroy(texture);
 
     }
 
@@ -218,7 +220,8 @@ public class SaveModel
     }
 
     /// <summary>
-    /// The layout must stay in step with IOSystem.ReadBESOModel. Lines starting with '#' or '*' are
+    /// The layout must stay in step with IOSystem.ReadBESOModel. Numbers are written with the
+    /// invariant culture, so a decimal comma never splits a field. Lines starting with '#' or '*' are
     /// section markers that the reader skips. Iteration, Volume, Compliance, Change and Score are
     /// written for reference but not read back.
     /// </summary>
@@ -230,26 +233,26 @@ public class SaveModel
         BESOModelStream.WriteLine("*Parameters");
         BESOModelStream.WriteLine("CountX," + ibeso.nelx.ToString());
         BESOModelStream.WriteLine("CountY," + ibeso.nely.ToString());
-        BESOModelStream.WriteLine("Rmin," + ibeso.rmin.ToString());
-        BESOModelStream.WriteLine("Vf," + ibeso.vf.ToString());
-        BESOModelStream.WriteLine("Ert," + ibeso.ert.ToString());
+        BESOModelStream.WriteLine("Rmin," + ibeso.rmin.ToString(CultureInfo.InvariantCulture));
+        BESOModelStream.WriteLine("Vf," + ibeso.vf.ToString(CultureInfo.InvariantCulture));
+        BESOModelStream.WriteLine("Ert," + ibeso.ert.ToString(CultureInfo.InvariantCulture));
         BESOModelStream.WriteLine("Smoothing," + ibeso.smoothing.ToString());
 
         BESOModelStream.WriteLine("*Solution");
         BESOModelStream.WriteLine("Iteration," + ibeso.iter.ToString());
-        BESOModelStream.WriteLine("Volume," + ibeso.vol.ToString());
-        BESOModelStream.WriteLine("Compliance," + ibeso.Compliance.ToString());
-        BESOModelStream.WriteLine("Change," + ibeso.delta.ToString());
+        BESOModelStream.WriteLine("Volume," + ibeso.vol.ToString(CultureInfo.InvariantCulture));
+        BESOModelStream.WriteLine("Compliance," + ibeso.Compliance.ToString(CultureInfo.InvariantCulture));
+        BESOModelStream.WriteLine("Change," + ibeso.delta.ToString(CultureInfo.InvariantCulture));
 
         BESOModelStream.WriteLine("*Random");
-        BESOModelStream.WriteLine("RandomPenalty," + randomPenalty.ToString());
+        BESOModelStream.WriteLine("RandomPenalty," + randomPenalty.ToString(CultureInfo.InvariantCulture));
         BESOModelStream.WriteLine("Seed," + random_seed.ToString());
 
         BESOModelStream.WriteLine("*Subjective weights");
-        BESOModelStream.WriteLine("Score," + ibeso.score.ToString());
-        BESOModelStream.WriteLine("LambdaE," + ibeso.lambda_e.ToString());
-        BESOModelStream.WriteLine("LambdaS," + ibeso.lambda_s.ToString());
-        BESOModelStream.WriteLine("LambdaD," + ibeso.lambda_d.ToString());
+        BESOModelStream.WriteLine("Score," + ibeso.score.ToString(CultureInfo.InvariantCulture));
+        BESOModelStream.WriteLine("LambdaE," + ibeso.lambda_e.ToString(CultureInfo.InvariantCulture));
+        BESOModelStream.WriteLine("LambdaS," + ibeso.lambda_s.ToString(CultureInfo.InvariantCulture));
+        BESOModelStream.WriteLine("LambdaD," + ibeso.lambda_d.ToString(CultureInfo.InvariantCulture));
 
         BESOModelStream.WriteLine("*Boundary Conditions");
         // Each list is written as "Name,count" followed by count lines, which the reader relies on
@@ -259,7 +262,7 @@ public class SaveModel
             BESOModelStream.WriteLine(ibeso.ForceID[i].ToString());
         BESOModelStream.WriteLine("ForceVec," + ibeso.ForceVec.Count.ToString());
         for (int i = 0; i < ibeso.ForceVec.Count; i++)
-            BESOModelStream.WriteLine(ibeso.ForceVec[i].x.ToString() + "," + ibeso.ForceVec[i].y.ToString());
+            BESOModelStream.WriteLine(ibeso.ForceVec[i].x.ToString(CultureInfo.InvariantCulture) + "," + ibeso.ForceVec[i].y.ToString(CultureInfo.InvariantCulture));
         BESOModelStream.WriteLine("Fixed," + ibeso.FixedID.Count.ToString());
         for (int i = 0; i < ibeso.FixedID.Count; i++)
             BESOModelStream.WriteLine(ibeso.FixedID[i].ToString());
@@ -292,7 +295,7 @@ public class SaveModel
         if (weld)
         {
             UnityEngine.Debug.Log("Vertices Count" + designMesh.vertexCount.ToString());
-            stopwatch.Start();
+            stopwatch.Restart();
             newMesh = MeshMethods.WeldVertices(designMesh, 0.00000001);
             stopwatch.Stop();
             UnityEngine.Debug.Log("Welding time: " + stopwatch.Elapsed.TotalMilliseconds.ToString() + " ms");
@@ -309,9 +312,9 @@ public class SaveModel
         foreach (Vector3 vertex in newMesh.vertices)
         {
             ObjText.Append("v ");
-            ObjText.Append(vertex.x.ToString());
+            ObjText.Append(vertex.x.ToString(CultureInfo.InvariantCulture));
             ObjText.Append(" ");
-            ObjText.Append(vertex.y.ToString());
+            ObjText.Append(vertex.y.ToString(CultureInfo.InvariantCulture));
             // The design is planar, so z is always written as 0.
             ObjText.AppendLine(" 0");
         }

@@ -99,8 +99,8 @@ public class Smoothing
         double max = Values.Max();
 
         Parallel.For(0, Values.Length, (i) => Values[i] = (Values[i] - min) / (max - min));
-        // The threshold is mapped with the same min and max as the values, then scaled by 0.02.
-        isovalue = (isovalue - min) / (max - min) * 0.02;
+        // The threshold is mapped with the same min and max as the values.
+        isovalue = (isovalue - min) / (max - min);
     }
 
     /// <summary>
@@ -125,6 +125,7 @@ public class Smoothing
             else if (flag == 15 || flag == 3 || flag == 6 || flag == 9 || flag == 12) num_faces[i] = 2;
             else if (flag == 7 || flag == 11 || flag == 13 || flag == 14) num_faces[i] = 3;
             else if (flag == 5 || flag == 10) num_faces[i] = 4;
+            else num_faces[i] = 0;
             flags[i] = flag;
         });
         // Fixed domains override the density test after the parallel loop. Void runs last, so an

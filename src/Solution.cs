@@ -141,15 +141,22 @@ public class Solution : MonoBehaviour
     {
         if (besoManager.smoothing)
         {
+            // The mesh is rebuilt on every update, so the one it replaces is released.
+            Destroy(designMesh);
             designMesh = new Mesh();
-            designMesh.vertices = smoothing.Vertices;
-            // Unity's default 16-bit index buffer cannot address this many vertices, so it
-            // switches to 32-bit indices.
-            if (designMesh.vertexCount >= 65535)
+            // The task rebuilds the contour under the same lock, so both arrays come from one
+            // pass.
+            lock (smoothing)
             {
-                designMesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                designMesh.vertices = smoothing.Vertices;
+                // Unity's default 16-bit index buffer cannot address this many vertices, so it
+                // switches to 32-bit indices.
+                if (designMesh.vertexCount >= 65535)
+                {
+                    designMesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                }
+                designMesh.triangles = smoothing.Faces;
             }
-            designMesh.triangles = smoothing.Faces;
         }
         else
         {
@@ -205,6 +212,7 @@ public class Solution : MonoBehaviour
         InitMesh();
         running = 0;
         iter_old = 0;
+        finishNum = 0;
         finished = false;
         status = BESOStatus.Reset;
         saved = false;
@@ -324,7 +332,6 @@ public class Solution : MonoBehaviour
             if (finishNum == 1)
             {
                 UpdateMesh();
-                finishNum = 0;
             }
             finishNum++;
 
@@ -361,11 +368,13 @@ public class Solution : MonoBehaviour
                                 smoothing = new Smoothing(quads, dispMesh.vertices, besoManager.SolidDomain, besoManager.VoidDomain);
                             }
                             smoothing.UpdateValues(dc_nd, _BESO.isovalue);
-                            smoothing.ComputeMarchingSquares();
+                            lock (smoothing) smoothing.ComputeMarchingSquares();
                         }
                         else
                         {
-                            triangles = new int[sum];
+                            // Filled in a local and published whole, so the main thread never
+                            // reads a half-built design.
+                            int[] triangles = new int[sum];
                             for (int i = 0; i < nelx; i++)
                             {
                                 for (int j = 0; j < nely; j++)
@@ -381,6 +390,7 @@ public class Solution : MonoBehaviour
                                     }
                                 }
                             }
+                            this.triangles = triangles;
                         }
                     }
                     else if (besoManager.smoothing)
@@ -396,7 +406,7 @@ public class Solution : MonoBehaviour
                         {
                             temp = (double)(highest + lowest) * 0.5;
                             smoothing.UpdateValues(dc_nd, temp);
-                            smoothing.ComputeMarchingSquares();
+                            lock (smoothing) smoothing.ComputeMarchingSquares();
                             currentArea = MeshMethods.GetMeshArea(smoothing.Vertices, smoothing.Faces);
 
                             check = Mathf.Abs((float)((currentArea - targetArea - solidArea) / initialArea));
@@ -406,15 +416,15 @@ public class Solution : MonoBehaviour
                             if (bdCheck == 3)
                             {
                                 smoothing.UpdateValues(dc_nd, highest);
-                                smoothing.ComputeMarchingSquares();
+                                lock (smoothing) smoothing.ComputeMarchingSquares();
                                 double area_maxvalue = MeshMethods.GetMeshArea(smoothing.Vertices, smoothing.Faces);
 
                                 smoothing.UpdateValues(dc_nd, lowest);
-                                smoothing.ComputeMarchingSquares();
+                                lock (smoothing) smoothing.ComputeMarchingSquares();
                                 double area_minvalue = MeshMethods.GetMeshArea(smoothing.Vertices, smoothing.Faces);
                                 // The smoothing keeps the contour at temp, the one measured.
                                 smoothing.UpdateValues(dc_nd, temp);
-                                smoothing.ComputeMarchingSquares();
+                                lock (smoothing) smoothing.ComputeMarchingSquares();
 
                                 double tt3 = targetArea + solidArea;
 

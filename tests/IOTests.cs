@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -29,10 +30,24 @@ public class IOTests : Session
         beso.NonVoidDomain.Add(200);
         beso.NonSolidDomain.Add(300);
         string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) + Path.DirectorySeparatorChar;
-        new SaveModel(beso, besoManager.SolutionA.designMesh, 0, 30, 7, folder, true).WriteBESOModel();
-
-        Get<IOSystem>("IOSystem").ReadBESOModel(folder + "Solution_A.ibeso");
+        SaveModel save = new SaveModel(beso, besoManager.SolutionA.designMesh, 0, 30, 7, folder, true);
+        // A decimal comma splits neither a model field nor an OBJ coordinate.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            save.WriteBESOModel();
+            save.WriteObj();
+            Get<IOSystem>("IOSystem").ReadBESOModel(folder + "Solution_A.ibeso");
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        string[] obj = File.ReadAllLines(folder + "Model_A.obj");
         Directory.Delete(folder, true);
+
+        Assert.Equal(save.designMesh.vertices.Select(v => FormattableString.Invariant($"v {v.x} {v.y} 0")), obj.Where(line => line.StartsWith("v ")));
 
         Assert.Equal((40, 24, 2.5, 0.4, 0.03, true), (besoManager.nelx, besoManager.nely, besoManager.rmin, besoManager.vf, besoManager.ert, besoManager.smoothing));
         Assert.Equal((30, 7), (besoManager.randomPenalty, besoManager.seedArray[0]));
@@ -115,13 +130,26 @@ public class IOTests : Session
         string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName + Path.DirectorySeparatorChar;
         Choose(folder + "drawing", "IOSystem.SaveTexMode");
         Choose(folder + "drawing.png", "IOSystem.OpenTexMode");
-        Directory.Delete(folder, true);
 
         Texture2D loaded = besoManager.recorded_Texture;
         Assert.Equal((drawing.width, drawing.height), (loaded.width, loaded.height));
         for (int i = 0; i < pixels.Length; i++)
         {
             Assert.Equal(pixels[i], loaded.GetPixel(i % drawing.width, i / drawing.width));
+        }
+
+        // On a narrower grid the same drawing opens cropped to the model's texture.
+        Type("ParametersManager.OpenPanel", "set ResX_Sld 24", "ParametersManager.CheckParas");
+        Choose(folder + "drawing.png", "IOSystem.OpenTexMode");
+        Directory.Delete(folder, true);
+        loaded = besoManager.recorded_Texture;
+        Assert.Equal((24 * besoManager.TexRes, drawing.height), (loaded.width, loaded.height));
+        for (int i = 0; i < pixels.Length; i++)
+        {
+            if (i % drawing.width < loaded.width)
+            {
+                Assert.Equal(pixels[i], loaded.GetPixel(i % drawing.width, i / drawing.width));
+            }
         }
     }
 

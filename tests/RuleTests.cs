@@ -101,6 +101,16 @@ public class RuleTests
     }
 
     [Fact]
+    public void ASolverRunsWithoutACopy()
+    {
+        // Built with the parameters and initialized, as BESOManager builds ibeso.
+        BESO beso = Beam(6, 4, 0.02);
+        beso.Optimize();
+        Assert.Equal(1, beso.iter);
+        Assert.All(beso.dc_nd, v => Assert.True(v > 0));
+    }
+
+    [Fact]
     public void SupportsFixTheirDofsAndLeaveTheRestFreeOnce()
     {
         // A 2 x 1 grid: six nodes, twelve dofs. Node 1 is fixed and also a roller in x, which
@@ -201,6 +211,18 @@ public class RuleTests
         values = new double[] { 0, 0, 0, 0, 1, 1, 1, 1 };
         areas = March(3, 1, values, new List<int>(), new List<int> { 2 });
         Assert.Equal(0.75, areas.Sum(), 1e-5);
+    }
+
+    [Fact]
+    public void UnitizationMapsTheThresholdWithTheValues()
+    {
+        Vector3[] nodes = { new Vector3(0, 0, 0), new Vector3(0, 1, 0), new Vector3(1, 0, 0), new Vector3(1, 1, 0) };
+        Smoothing s = new Smoothing(MeshMethods.GenQuads(1, 1), nodes, new List<int>(), new List<int>());
+        // 3 is halfway within [1, 5], so the contour halves the cell.
+        s.UpdateValues(new double[] { 1, 1, 5, 5 }, 3);
+        s.Unitization();
+        s.ComputeMarchingSquares();
+        Assert.Equal(0.5, MeshMethods.GetMeshArea(s.Vertices, s.Faces), 1e-5);
     }
 
     [Fact]

@@ -91,6 +91,8 @@ public class SolverTests
     public void FilterKeepsConstantsAndSpreadsASpike()
     {
         BESO beso = Cantilever();
+        // A radius between whole cells still reaches the direct neighbours.
+        beso.rmin = 1.5;
         beso.PreFlt();
         double[] dc = Enumerable.Repeat(0.75, beso.N).ToArray();
         BESO.Flt(dc.Length, dc, beso.sh);
