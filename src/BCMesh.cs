@@ -203,9 +203,9 @@ public class BCMesh : MonoBehaviour
                 Vector3 b = mesh.vertices[p_b];
                 Vector3 vec_ab = b - a;
                 int num_points = Mathf.CeilToInt(vec_ab.magnitude / meshsize);
-                // Loads along a line are only collected into multiLoads here; they are applied
-                // when the panel is confirmed, and SetLoadCheck then uses the multiSelected
-                // branch.
+                // Loads along a line are only collected into multiLoads here, skipping vertices
+                // that already carry a load; they are applied when the panel is confirmed, and
+                // SetLoadCheck then uses the multiSelected branch.
                 if (setLoad) {
                     multiSelected = true;
 
@@ -240,7 +240,7 @@ public class BCMesh : MonoBehaviour
                         if (setRollerY) {
                             SetRollerYSupports();
                         }
-                        if (setLoad && !multiLoads.Contains(curID) && curID >= 0 && curID <= mesh.vertices.Length) {
+                        if (setLoad && !multiLoads.Contains(curID) && !force_ID.Contains(curID) && curID >= 0 && curID <= mesh.vertices.Length) {
                             multiLoads.Add(curID);
                         }
                     }
@@ -258,7 +258,7 @@ public class BCMesh : MonoBehaviour
                     if (setRollerY) {
                         SetRollerYSupports();
                     }
-                    if (setLoad && !multiLoads.Contains(p_b) && p_b >= 0 && p_b <= mesh.vertices.Length) {
+                    if (setLoad && !multiLoads.Contains(p_b) && !force_ID.Contains(p_b) && p_b >= 0 && p_b <= mesh.vertices.Length) {
                         multiLoads.Add(p_b);
                     }
                 }
@@ -309,7 +309,8 @@ public class BCMesh : MonoBehaviour
     /// <summary>
     /// Splits the vertex index into column and row on a grid that is nely+1 vertices tall, then
     /// removes the up to four elements around that vertex from SolidDomain. For example, with nely
-    /// = 2 vertex 4 is column 1, row 1, so elements 0, 1, 2 and 3 are removed.
+    /// = 2 vertex 4 is column 1, row 1, so elements 0, 1, 2 and 3 are removed. A vertex in the
+    /// bottom row has no elements below it and one in the top row none above it.
     /// </summary>
     void RemoveNonDesignDomain(int nd_id){
         int BC_ny = Mathf.FloorToInt(nd_id/(besoManager.nely+1));
@@ -318,16 +319,16 @@ public class BCMesh : MonoBehaviour
         int after_nd2 = BC_nx + (BC_ny - 1) * (besoManager.nely);
         int after_nd3 = (BC_nx - 1) + (BC_ny) * (besoManager.nely);
         int after_nd4 = BC_nx + (BC_ny) * (besoManager.nely);
-        if (besoManager.SolidDomain.Contains(after_nd1)){
+        if (BC_nx > 0 && besoManager.SolidDomain.Contains(after_nd1)){
             besoManager.SolidDomain.Remove(after_nd1);
         }
-        if (besoManager.SolidDomain.Contains(after_nd2)){
+        if (BC_nx < besoManager.nely && besoManager.SolidDomain.Contains(after_nd2)){
             besoManager.SolidDomain.Remove(after_nd2);
         }
-        if (besoManager.SolidDomain.Contains(after_nd3)){
+        if (BC_nx > 0 && besoManager.SolidDomain.Contains(after_nd3)){
             besoManager.SolidDomain.Remove(after_nd3);
         }
-        if (besoManager.SolidDomain.Contains(after_nd4)){
+        if (BC_nx < besoManager.nely && besoManager.SolidDomain.Contains(after_nd4)){
             besoManager.SolidDomain.Remove(after_nd4);
         }
     }
@@ -393,6 +394,7 @@ public class BCMesh : MonoBehaviour
     public void CreateMesh() {
 
         meshsize = MeshMethods.GetMeshSize(besoManager.nelx, besoManager.nely, mapmeshObj);
+        Destroy(mesh);
         mesh = MeshMethods.GenMesh(besoManager.nelx, besoManager.nely, mapmeshObj, meshsize, false);
         mesh.name = "BCMesh";
         this.GetComponent<MeshFilter>().mesh = mesh;
@@ -521,7 +523,8 @@ public class BCMesh : MonoBehaviour
 
     /// <summary>
     /// Turns the marker from pointing down, (0,-1), toward the load direction. The quaternion is
-    /// (A×B, |A||B| + A·B) and Unity normalizes it. A load straight up gives a zero quaternion.
+    /// (A×B, |A||B| + A·B) and Unity normalizes it. A load straight up would give a zero
+    /// quaternion, so it takes a half turn about z instead.
     /// </summary>
     void CreateForceInst(Vector3 pos, Vector3 scale, Vector2 size) {
         Vector3 A = new Vector3(0f, -1f, 0f);
@@ -529,6 +532,7 @@ public class BCMesh : MonoBehaviour
         Vector3 C = Vector3.Cross(A, B);
         // Sqrt(|A|²|B|²) is |A||B|.
         float w = Mathf.Sqrt(Mathf.Pow(A.magnitude, 2) * Mathf.Pow(B.magnitude, 2)) + Vector3.Dot(A, B);   //回転量
+        if (w == 0) C.z = 1;
         Quaternion axis = new Quaternion(C.x, C.y, C.z, w);
         GameObject forceInst = Instantiate(Load, new Vector3(pos.x, pos.y, -0.5f), axis);
         forceInst.transform.SetParent(transform);
@@ -538,12 +542,13 @@ public class BCMesh : MonoBehaviour
     }
 
     /// <summary>
-    /// Destroys the markers but leaves AllPrefabs holding the destroyed references.
+    /// Destroys the markers and empties AllPrefabs.
     /// </summary>
     void RemoveAllPrefabs() {
         foreach (GameObject obj in AllPrefabs) {
             Destroy(obj);
         }
+        AllPrefabs.Clear();
     }
 
     void OnMouseEnter() {

@@ -111,8 +111,8 @@ public class BrushSystem : MonoBehaviour
         besoManager.Reset();
         
         drawMesh.Drawing = false;
-        // Keeps a reference to the texture itself, not a copy, so later painting also changes what
-        // CancelPanel restores.
+        // Keeps the painted texture itself. The panel paints on a copy of it when it opens again,
+        // so CancelPanel puts back what was applied here.
         besoManager.recorded_Texture = drawMesh.texture;  
         
         CalElementWeights();

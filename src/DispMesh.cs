@@ -44,7 +44,8 @@ public class DispMesh : MonoBehaviour
         {
             case BESOStatus.Reset:
                 // This runs on every frame while the status stays Reset, so a new mesh and
-                // collider are built each frame until the status changes.
+                // collider are built each frame until the status changes; the mesh before is
+                // destroyed.
                 Reset();
                 break;
             case BESOStatus.Run:
@@ -67,6 +68,7 @@ public class DispMesh : MonoBehaviour
     }
     void Reset()
     {
+        Destroy(dispMesh);
         meshsize = MeshMethods.GetMeshSize(besoManager.nelx, besoManager.nely, mapmeshObj);
         dispMesh = MeshMethods.GenMesh(besoManager.nelx, besoManager.nely, mapmeshObj, meshsize);
         dispMesh.name = "DispMesh" + solution.ID.ToString();

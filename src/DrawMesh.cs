@@ -616,21 +616,21 @@ public class DrawMesh : MonoBehaviour
             // Markers sit on mesh vertices, offset by this object's position.
             Vector3 fixPos = mesh.vertices[fix_ID[i]] + transform.position;
             Vector3 scale = new Vector3(meshsize * prefabSize, meshsize * prefabSize);
-            CreateFixSupportInst(fixPos, scale);
+            CreateFixSupportInst(fixPos, scale, i);
         }
 
         for (int i = 0; i < rollerX_ID.Count; i++)
         {
             Vector3 rollerPos = mesh.vertices[rollerX_ID[i]] + transform.position;
             Vector3 scale = new Vector3(meshsize * prefabSize, meshsize * prefabSize);
-            CreateRollerXSupportInst(rollerPos, scale);
+            CreateRollerXSupportInst(rollerPos, scale, i);
         }
 
         for (int i = 0; i < rollerY_ID.Count; i++)
         {
             Vector3 rollerPos = mesh.vertices[rollerY_ID[i]] + transform.position;
             Vector3 scale = new Vector3(meshsize * prefabSize, meshsize * prefabSize);
-            CreateRollerYSupportInst(rollerPos, scale);
+            CreateRollerYSupportInst(rollerPos, scale, i);
         }
 
         for (int i = 0; i < force_ID.Count; i++)
@@ -638,44 +638,44 @@ public class DrawMesh : MonoBehaviour
             Vector3 forcePos = mesh.vertices[force_ID[i]] + transform.position;
             // Load markers are drawn four times the size of support markers.
             Vector3 scale = new Vector3(4 * meshsize * prefabSize, 4 * meshsize * prefabSize);
-            CreateForceInst(forcePos, scale, force_Vec[i]);
+            CreateForceInst(forcePos, scale, force_Vec[i], i);
         }
 
     }
 
-    private void CreateRollerXSupportInst(Vector3 pos, Vector3 scale)
+    private void CreateRollerXSupportInst(Vector3 pos, Vector3 scale, int id)
     {
         GameObject newObj;
         // z = -0.5 places the marker in front of the mesh plane.
         newObj = Instantiate(RollerXSupport, new Vector3(pos.x, pos.y, -0.5f), transform.rotation);
         newObj.transform.SetParent(this.transform);
         newObj.transform.localScale = scale;
-        // id is taken from the list count at the moment of the call.
-        newObj.GetComponent<SupportObj>().id = rollerX_ID.Count - 1;
+        // id is the marker's index in its list.
+        newObj.GetComponent<SupportObj>().id = id;
         AllPrefabs.Add(newObj);
     }
 
-    private void CreateRollerYSupportInst(Vector3 pos, Vector3 scale)
+    private void CreateRollerYSupportInst(Vector3 pos, Vector3 scale, int id)
     {
         GameObject newObj;
         newObj = Instantiate(RollerYSupport, new Vector3(pos.x, pos.y, -0.5f), transform.rotation);
         newObj.transform.SetParent(this.transform);
         newObj.transform.localScale = scale;
-        newObj.GetComponent<SupportObj>().id = rollerY_ID.Count - 1;
+        newObj.GetComponent<SupportObj>().id = id;
         AllPrefabs.Add(newObj);
     }
 
-    private void CreateFixSupportInst(Vector3 pos, Vector3 scale)
+    private void CreateFixSupportInst(Vector3 pos, Vector3 scale, int id)
     {
         GameObject newObj;
         newObj = Instantiate(FixSupport, new Vector3(pos.x, pos.y, -0.5f), transform.rotation);
         newObj.transform.SetParent(this.transform);
         newObj.transform.localScale = scale;
-        newObj.GetComponent<SupportObj>().id = fix_ID.Count - 1;
+        newObj.GetComponent<SupportObj>().id = id;
         AllPrefabs.Add(newObj);
     }
 
-    private void CreateForceInst(Vector3 pos, Vector3 scale, Vector2 size)
+    private void CreateForceInst(Vector3 pos, Vector3 scale, Vector2 size, int id)
     {
         GameObject newObj;
 
@@ -684,15 +684,17 @@ public class DrawMesh : MonoBehaviour
         Vector3 mulVec = Vector3.Cross(a, b);
         // Builds a shortest-arc rotation that turns the prefab's down axis (0, -1, 0) toward the
         // force direction. For a force (1, 0) the cross product is (0, 0, 1) and the scalar part
-        // is 1 + 0, giving (0, 0, 1, 1), a 90 degree turn about z before normalisation.
+        // is 1 + 0, giving (0, 0, 1, 1), a 90 degree turn about z before normalisation. A force
+        // straight up would give a zero quaternion, so it takes a half turn about z instead.
         float mulScal = Mathf.Sqrt(Mathf.Pow(a.magnitude, 2) * Mathf.Pow(b.magnitude, 2)) + Vector3.Dot(a, b);
+        if (mulScal == 0) mulVec.z = 1;
         // The quaternion is built from raw components and is not normalised here.
         Quaternion rotation = new Quaternion(mulVec.x, mulVec.y, mulVec.z, mulScal);
 
         newObj = Instantiate(Load, new Vector3(pos.x, pos.y, -0.5f), rotation);
         newObj.transform.SetParent(this.transform);
         newObj.transform.localScale = scale;
-        newObj.GetComponent<LoadObj>().id = force_ID.Count - 1;
+        newObj.GetComponent<LoadObj>().id = id;
         AllPrefabs.Add(newObj);
     }
 
@@ -702,12 +704,14 @@ public class DrawMesh : MonoBehaviour
         {
             Destroy(obj);
         }
+        AllPrefabs.Clear();
     }
 
     public void CreateMesh()
     {
         // The mesh size must be computed before the mesh is generated, because generation uses it.
         meshsize = MeshMethods.GetMeshSize(besoManager.nelx, besoManager.nely, mapmeshObj);
+        Destroy(mesh);
         mesh = MeshMethods.GenMeshwithUV(besoManager.nelx, besoManager.nely, mapmeshObj, meshsize);
         mesh.name = "PreviewMesh";
         // Pre-bakes collision data for the new mesh before it is assigned to the MeshCollider that
@@ -716,8 +720,8 @@ public class DrawMesh : MonoBehaviour
         GetComponent<MeshFilter>().mesh = mesh;
         GetComponent<MeshCollider>().sharedMesh = mesh;
         // A new white texture of nelx * TexRes by nely * TexRes pixels is created when nothing is
-        // recorded or the resolution changed. Otherwise the recorded texture is reused, so painted
-        // density survives.
+        // recorded or the resolution changed. Otherwise the recorded texture is copied, so painted
+        // density survives and painting that is cancelled leaves the recorded texture as it was.
         if (besoManager.recorded_Texture == null || gameManager.res_changed)
         {
             texture = new Texture2D(besoManager.nelx * besoManager.TexRes, besoManager.nely * besoManager.TexRes);
@@ -733,7 +737,13 @@ public class DrawMesh : MonoBehaviour
         }
         else
         {
-            texture = besoManager.recorded_Texture;
+            texture = new Texture2D(besoManager.recorded_Texture.width, besoManager.recorded_Texture.height);
+            NativeArray<Color32> rawTextureData = texture.GetRawTextureData<Color32>();
+            NativeArray<Color32> recordedData = besoManager.recorded_Texture.GetRawTextureData<Color32>();
+            for (int i = 0; i < rawTextureData.Length; i++)
+            {
+                rawTextureData[i] = recordedData[i];
+            }
         }
         texture.Apply();
         GetComponent<Renderer>().material.mainTexture = texture;

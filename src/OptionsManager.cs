@@ -18,6 +18,7 @@ public class OptionsManager : MonoBehaviour
     public Toggle Option_Smoothing;
     private Animator anim;
     private bool recorded_smoothing;
+    private BESOStatus recorded_status;
 
     [Header("Random parameters")]
     private int recordPenalty;
@@ -43,7 +44,8 @@ public class OptionsManager : MonoBehaviour
         gameManager.active_Btns =  false;
         DisableButtons();
         // The Options status matches neither case in BESOManager.Update, so the optimisation stops
-        // advancing while the panel is open.
+        // advancing while the panel is open. CancelOptions puts back the status recorded here.
+        recorded_status =  besoManager.status;
         besoManager.status =  BESOStatus.Options;
         gameManager.lockSolutions =  true;
         if (anim)    anim.Play("MoveIn");
@@ -85,8 +87,8 @@ public class OptionsManager : MonoBehaviour
         gameManager.active_Btns =  true;
     }
     /// <summary>
-    /// Puts back the recorded values without a reset. Any live edits made while the panel was open
-    /// are undone.
+    /// Puts back the recorded values and status without a reset. Any live edits made while the
+    /// panel was open are undone.
     /// </summary>
     public void CancelOptions()
     {
@@ -99,6 +101,7 @@ public class OptionsManager : MonoBehaviour
         besoManager.seedArray[1] =  recorded_seedB;
         besoManager.seedArray[2] =  recorded_seedC;
         besoManager.seedArray[3] =  recorded_seedD;
+        besoManager.status =  recorded_status;
 
         gameManager.lockSolutions =  false;
         gameManager.active_Btns =  true;

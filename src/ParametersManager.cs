@@ -27,6 +27,7 @@ public class ParametersManager : MonoBehaviour
     [Header("Material parameters")]
     private double recorded_E;
     private double recorded_nu;
+    private BESOStatus recorded_status;
 
     [Header("GameObjects")]
     public GameObject ParameterPanel;
@@ -57,7 +58,9 @@ public class ParametersManager : MonoBehaviour
     public void OpenPanel()   
     {
         // The Options status, solution lock and disabled buttons hold for as long as the panel is
-        // open. CheckParas and CancelParas undo them.
+        // open. CheckParas and CancelParas undo them; CancelParas puts back the status recorded
+        // here.
+        recorded_status = besoManager.status;
         besoManager.status = BESOStatus.Options;
         gameManager.lockSolutions = true;
         gameManager.active_Btns = false;
@@ -188,6 +191,7 @@ public class ParametersManager : MonoBehaviour
         }
 
         changed_scoreW = false;
+        besoManager.status = recorded_status;
 
         gameManager.DefaultBtns();
 

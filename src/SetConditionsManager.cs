@@ -165,23 +165,23 @@ public class SetConditionsManager : MonoBehaviour
     public void SetLoadCheck()
     {
         InputField[] inputfields = SetLoadPanel.GetComponentsInChildren<InputField>();
-        SetLoadPanel.SetActive(false);
 
         float x = 0, y = 0;
         foreach (InputField inputfield in inputfields)
         {
             if (inputfield.name == "InputField_X")
             {
-                // float.Parse uses the current culture and throws on empty or non-numeric text,
-                // which skips the bcMesh call and the unpause below. A missing field leaves its
+                // Numbers are read in the current culture. Empty or non-numeric text keeps the
+                // panel open and the mesh paused for a correction. A missing field leaves its
                 // component at 0.
-                x = float.Parse(inputfield.text);
+                if (!float.TryParse(inputfield.text, out x)) return;
             }
             if (inputfield.name == "InputField_Y")
             {
-                y = float.Parse(inputfield.text);
+                if (!float.TryParse(inputfield.text, out y)) return;
             }
         }
+        SetLoadPanel.SetActive(false);
 
         bcMesh.SetLoadCheck(new Vector2(x, y));
 

@@ -56,7 +56,7 @@ public class VisMesh : MonoBehaviour
     void Update()
     {
         // This runs every frame, so while the status stays Reset a new mesh is built on each
-        // frame.
+        // frame and the one before is destroyed.
         switch (solution.status)
         {
             case BESOStatus.Reset:
@@ -91,6 +91,7 @@ public class VisMesh : MonoBehaviour
     /// </summary>
     void Reset()
     {
+        Destroy(dispMesh);
         meshsize = MeshMethods.GetMeshSize(besoManager.nelx, besoManager.nely, mapmeshObj);
         dispMesh = MeshMethods.GenMesh(besoManager.nelx, besoManager.nely, mapmeshObj, meshsize, false);
         dispMesh.name = "DispMesh" + solution.ID.ToString();

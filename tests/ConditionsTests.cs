@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -112,5 +114,75 @@ public class ConditionsTests : Session
         Click(10, 15);
         EnterLoad("0", "-1");
         Assert.Equal(new[] { 682, 10 * 21 + 15 }, bcMesh.force_ID);
+    }
+
+    [Fact]
+    public void RemovingALoadOnTheBottomOrTopRowKeepsTheElementsOfOtherColumns()
+    {
+        Open("MultiSolution");
+        Type("SetConditionsManager.OpenPanel", "SetConditionsManager.ClearSetting", "SetConditionsManager.SetLoads");
+        Click(24, 20);
+        EnterLoad("0", "-1");
+        Click(24, 0);
+        EnterLoad("0", "-1");
+        RightClick(24, 20);
+        Assert.Equal(new[] { 460, 480 }, besoManager.SolidDomain);
+
+        Click(24, 20);
+        EnterLoad("0", "-1");
+        RightClick(24, 0);
+        Assert.Equal(new[] { 479, 499 }, besoManager.SolidDomain);
+    }
+
+    [Fact]
+    public void AnEmptyFieldKeepsTheLoadPanelOpenAndALoadLineSkipsLoadedVertices()
+    {
+        Open("MultiSolution");
+        BCMesh bcMesh = Get<BCMesh>("BCMesh");
+        Type("SetConditionsManager.OpenPanel", "SetConditionsManager.SetLoads");
+        Click(16, 10);
+        EnterLoad("", "-1");
+        EnterLoad("0", "-1");
+        Click(16, 5);
+        Type("SetConditionsManager.SetLoadCancel");
+        ShiftClick(16, 15);
+        EnterLoad("1", "0");
+
+        Assert.Equal(new[] { 682, 346, 342, 343, 344, 345, 347, 348, 349, 350, 351 }, bcMesh.force_ID);
+        Assert.Equal(new Vector2(0, -1), bcMesh.force_Vec[1]);
+        Assert.Equal(new Vector2(1, 0), bcMesh.force_Vec[10]);
+    }
+
+    [Fact]
+    public void TheDrawingPanelNumbersEachMarkerByItsPlaceInItsList()
+    {
+        Open("MultiSolution");
+        Type("SetConditionsManager.OpenPanel", "SetConditionsManager.SetRollerXSupports");
+        Click(16, 0);
+        Click(20, 0);
+        Type("SetConditionsManager.SetRollerYSupports");
+        Click(8, 20);
+        Click(12, 20);
+        Type("SetConditionsManager.SetLoads");
+        Click(24, 10);
+        EnterLoad("0", "1");
+        Type("SetConditionsManager.CheckPanel", "BrushSystem.OpenDrawingPanel");
+
+        // Marker types 0 fixed, 1 roller X, 2 roller Y, 3 load.
+        List<int>[] ids = { new List<int>(), new List<int>(), new List<int>(), new List<int>() };
+        foreach (GameObject marker in Get<DrawMesh>("DrawMesh").AllPrefabs)
+        {
+            SupportObj support = marker.GetComponent<SupportObj>();
+            if (support != null)
+            {
+                ids[support.type].Add(support.id);
+            }
+            else
+            {
+                ids[3].Add(marker.GetComponent<LoadObj>().id);
+            }
+        }
+        Assert.Equal(Enumerable.Range(0, 21), ids[0]);
+        Assert.All(ids.Skip(1), list => Assert.Equal(new[] { 0, 1 }, list));
     }
 }

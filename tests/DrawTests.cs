@@ -181,4 +181,19 @@ public class DrawTests : Session
 
         Assert.Empty(besoManager.VoidDomain);
     }
+
+    [Fact]
+    public void CancellingDropsThePaintingSinceTheLastApply()
+    {
+        Open("MultiSolution");
+        Type("BrushSystem.OpenDrawingPanel");
+        Stamp(40, 40);
+        Type("BrushSystem.CheckPanel", "BrushSystem.OpenDrawingPanel");
+        Stamp(80, 40);
+        Type("BrushSystem.CancelPanel", "BrushSystem.OpenDrawingPanel");
+
+        Texture2D texture = Get<DrawMesh>("DrawMesh").texture;
+        Assert.True(texture.GetPixel(40, 40).r < 1);
+        Assert.Equal(1f, texture.GetPixel(80, 40).r);
+    }
 }

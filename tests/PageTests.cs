@@ -145,4 +145,15 @@ public class PageTests : Session
         AssertButtons("paused", idle);
         AssertButtons("paused", ("ResetBtn", true), ("ScoreBtn", false));
     }
+
+    [Fact]
+    public void AResetReleasesThePanelMeshItReplaces()
+    {
+        Open("MultiSolution");
+        Mesh shown = Get<MeshFilter>("VisMeshA").mesh;
+        Type("BESOManager.Reset");
+
+        Assert.True(shown == null, "the replaced mesh is still alive");
+        Assert.True(Get<MeshCollider>("VisMeshA").sharedMesh != null);
+    }
 }
