@@ -301,6 +301,10 @@ public class BCMesh : MonoBehaviour
                 force_ID.Remove(curID);
 
                 RemoveNonDesignDomain(curID);
+                // Elements shared with a remaining load stay solid.
+                for (int i = 0; i < force_ID.Count; i++) {
+                    besoManager.ApplyNonDesignDomain(force_ID[i]);
+                }
                 break;
         }
         remove = false;

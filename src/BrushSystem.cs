@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Linq;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine.UI;
 using Unity.Collections;
@@ -106,8 +107,11 @@ public class BrushSystem : MonoBehaviour
     public void CheckPanel()
     {
 
-        // Reset runs before the painted domains are read from the texture. CalElementWeights then
-        // adds to SolidDomain and VoidDomain instead of replacing them.
+        // The domains start empty, so one erased since the last apply is dropped: Reset puts back the
+        // loads' solid elements, and the texture, stamped with every domain when the panel opened,
+        // gives the rest. CalElementWeights then adds to SolidDomain and VoidDomain.
+        besoManager.SolidDomain = new List<int>();
+        besoManager.VoidDomain = new List<int>();
         besoManager.Reset();
         
         drawMesh.Drawing = false;

@@ -117,8 +117,8 @@ public class ParametersManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Applies the panel. A resolution change discards every support and load, and scores are
-    /// recomputed only if the scoring weight moved.
+    /// Applies the panel. A resolution change discards every support and load and the applied
+    /// painting, and scores are recomputed only if the scoring weight moved.
     /// </summary>
     public void CheckParas() 
     {
@@ -154,6 +154,8 @@ public class ParametersManager : MonoBehaviour
             besoManager.defaultForceVec = new List<Vector2>();
 
             besoManager.StartBCs();
+            // The drawing panel then starts a texture of the new size.
+            besoManager.recorded_Texture = null;
         }
         gameManager.lockSolutions = false;
 

@@ -117,7 +117,7 @@ public class ConditionsTests : Session
     }
 
     [Fact]
-    public void RemovingALoadOnTheBottomOrTopRowKeepsTheElementsOfOtherColumns()
+    public void RemovingALoadKeepsTheElementsOfOtherColumnsAndOfItsNeighbours()
     {
         Open("MultiSolution");
         Type("SetConditionsManager.OpenPanel", "SetConditionsManager.ClearSetting", "SetConditionsManager.SetLoads");
@@ -131,6 +131,12 @@ public class ConditionsTests : Session
         Click(24, 20);
         EnterLoad("0", "-1");
         RightClick(24, 0);
+        Assert.Equal(new[] { 479, 499 }, besoManager.SolidDomain);
+
+        // (25, 20) shares element 499 with (24, 20); its marker alone is under pixel (1200, 825).
+        Click(25, 20);
+        EnterLoad("0", "-1");
+        Type("mouse 1300 600", "mouse 1200 825", "press 1", "release 1");
         Assert.Equal(new[] { 479, 499 }, besoManager.SolidDomain);
     }
 

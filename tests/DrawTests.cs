@@ -180,6 +180,14 @@ public class DrawTests : Session
         Type("BrushSystem.CheckPanel");
 
         Assert.Empty(besoManager.VoidDomain);
+
+        // A domain erased after it was applied is dropped at the next apply.
+        Type("BrushSystem.OpenDrawingPanel", "BrushSystem.NonSolidDomainMode");
+        Stamp(10, 70);
+        Type("BrushSystem.CheckPanel", "BrushSystem.OpenDrawingPanel", "BrushSystem.ErasureMode");
+        Stamp(10, 70);
+        Type("BrushSystem.CheckPanel");
+        Assert.Empty(besoManager.VoidDomain);
     }
 
     [Fact]
@@ -195,5 +203,17 @@ public class DrawTests : Session
         Texture2D texture = Get<DrawMesh>("DrawMesh").texture;
         Assert.True(texture.GetPixel(40, 40).r < 1);
         Assert.Equal(1f, texture.GetPixel(80, 40).r);
+    }
+
+    [Fact]
+    public void ANewGridStartsADrawingOfItsSize()
+    {
+        Open("MultiSolution");
+        Type("BrushSystem.OpenDrawingPanel");
+        Stamp(40, 40);
+        Type("BrushSystem.CheckPanel", "ParametersManager.OpenPanel", "set ResX_Sld 40", "ParametersManager.CheckParas", "BrushSystem.OpenDrawingPanel");
+
+        Texture2D texture = Get<DrawMesh>("DrawMesh").texture;
+        Assert.Equal((160, 80), (texture.width, texture.height));
     }
 }
