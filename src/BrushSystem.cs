@@ -107,9 +107,9 @@ public class BrushSystem : MonoBehaviour
     public void CheckPanel()
     {
 
-        // The domains start empty, so one erased since the last apply is dropped: Reset puts back the
-        // loads' solid elements, and the texture, stamped with every domain when the panel opened,
-        // gives the rest. CalElementWeights then adds to SolidDomain and VoidDomain.
+        // The domains start empty, so one erased since the last apply is dropped: Reset puts back
+        // the loads' solid elements, and the texture gives the rest as the panel shows them (it
+        // stamps every domain when it opens). CalElementWeights then adds to both lists.
         besoManager.SolidDomain = new List<int>();
         besoManager.VoidDomain = new List<int>();
         besoManager.Reset();
