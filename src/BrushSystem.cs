@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Linq;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine.UI;
 using Unity.Collections;
@@ -106,13 +107,16 @@ public class BrushSystem : MonoBehaviour
     public void CheckPanel()
     {
 
-        // Reset runs before the painted domains are read from the texture. CalElementWeights then
-        // adds to SolidDomain and VoidDomain instead of replacing them.
+        // The domains start empty, so one erased since the last apply is dropped: Reset puts back
+        // the loads' solid elements, and the texture gives the rest as the panel shows them (it
+        // stamps every domain when it opens). CalElementWeights then adds to both lists.
+        besoManager.SolidDomain = new List<int>();
+        besoManager.VoidDomain = new List<int>();
         besoManager.Reset();
         
         drawMesh.Drawing = false;
-        // Keeps a reference to the texture itself, not a copy, so later painting also changes what
-        // CancelPanel restores.
+        // Keeps the painted texture itself. The panel paints on a copy of it when it opens again,
+        // so CancelPanel puts back what was applied here.
         besoManager.recorded_Texture = drawMesh.texture;  
         
         CalElementWeights();

@@ -27,6 +27,7 @@ public class ParametersManager : MonoBehaviour
     [Header("Material parameters")]
     private double recorded_E;
     private double recorded_nu;
+    private BESOStatus recorded_status;
 
     [Header("GameObjects")]
     public GameObject ParameterPanel;
@@ -57,7 +58,9 @@ public class ParametersManager : MonoBehaviour
     public void OpenPanel()   
     {
         // The Options status, solution lock and disabled buttons hold for as long as the panel is
-        // open. CheckParas and CancelParas undo them.
+        // open. CheckParas and CancelParas undo them; CancelParas puts back the status recorded
+        // here.
+        recorded_status = besoManager.status;
         besoManager.status = BESOStatus.Options;
         gameManager.lockSolutions = true;
         gameManager.active_Btns = false;
@@ -114,8 +117,8 @@ public class ParametersManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Applies the panel. A resolution change discards every support and load, and scores are
-    /// recomputed only if the scoring weight moved.
+    /// Applies the panel. A resolution change discards every support and load and the applied
+    /// painting, and scores are recomputed only if the scoring weight moved.
     /// </summary>
     public void CheckParas() 
     {
@@ -151,6 +154,8 @@ public class ParametersManager : MonoBehaviour
             besoManager.defaultForceVec = new List<Vector2>();
 
             besoManager.StartBCs();
+            // The drawing panel then starts a texture of the new size.
+            besoManager.recorded_Texture = null;
         }
         gameManager.lockSolutions = false;
 
@@ -188,6 +193,7 @@ public class ParametersManager : MonoBehaviour
         }
 
         changed_scoreW = false;
+        besoManager.status = recorded_status;
 
         gameManager.DefaultBtns();
 
