@@ -49,6 +49,7 @@ public class BrushSystem : MonoBehaviour
     private Animator anim2;
 
     private Solution recordedSolution;
+    private BESOStatus recorded_status;
     void Start()
     {
         DrawingPanel.SetActive(false);
@@ -69,6 +70,7 @@ public class BrushSystem : MonoBehaviour
         gameManager.active_Btns = false;
         DisableButtons();
 
+        recorded_status = besoManager.status;
         besoManager.status = BESOStatus.Options;
 
         DrawingPanel.SetActive(true);
@@ -140,6 +142,8 @@ public class BrushSystem : MonoBehaviour
         // Puts back the texture recorded at the last apply. On a first open this is null.
         drawMesh.texture = besoManager.recorded_Texture;        
         drawMesh.Drawing = false;
+        // The status recorded when the panel opened is put back.
+        besoManager.status = recorded_status;
 
         gameManager.active_Btns = true;
 

@@ -60,6 +60,7 @@ public class IOSystem : MonoBehaviour
     private bool recorded_meshmdl;
     private bool recorded_iteration;
     private bool recorded_savetexture;
+    private BESOStatus recorded_status;
     
     private Animator anim;
 
@@ -79,6 +80,7 @@ public class IOSystem : MonoBehaviour
         // Disable Buttons of gameManager
         DisableButtons();
         
+        recorded_status = besoManager.status;
         besoManager.status = BESOStatus.Options;
         gameManager.lockSolutions = true;
 
@@ -106,7 +108,7 @@ public class IOSystem : MonoBehaviour
     }
 
     /// <summary>
-    /// Puts back the flags recorded by OpenIOPanel and unlocks solutions.
+    /// Puts back the flags and status recorded by OpenIOPanel and unlocks solutions.
     /// </summary>
     public void CancelIO()
     {
@@ -119,6 +121,7 @@ public class IOSystem : MonoBehaviour
         besoManager.saveMdl = recorded_meshmdl; 
         besoManager.saveIter = recorded_iteration;
         besoManager.saveTexture = recorded_savetexture;
+        besoManager.status = recorded_status;
         
         gameManager.lockSolutions = false;
         gameManager.active_Btns = true;
@@ -292,6 +295,8 @@ public class IOSystem : MonoBehaviour
         besoManager.Reset();
         besoManager.ResetScoreWeights();
         besoManager.brushSystem.elem_weights = new double[besoManager.nelx * besoManager.nely];
+        // The drawing panel then starts a texture of the loaded model's size.
+        besoManager.recorded_Texture = null;
 
         gameManager.lockSolutions = false;
         gameManager.active_Btns = true;

@@ -16,6 +16,7 @@ public class SetConditionsManager : MonoBehaviour
     private List<int> recorded_ForceID = new List<int>(); 
     private List<Vector2> recorded_ForceVec = new List<Vector2>();
     private List<int> recorded_SolidDomain = new List<int>();
+    private BESOStatus recorded_status;
 
     [Header("GameObjects")]
     public GameObject SetConditionsPanel;
@@ -47,6 +48,7 @@ public class SetConditionsManager : MonoBehaviour
         gameManager.active_Btns = false;
         DisableButtons();
 
+        recorded_status = besoManager.status;
         besoManager.status = BESOStatus.Options;
         SetConditionsPanel.SetActive(true);
         Settings.SetActive(true);
@@ -114,7 +116,8 @@ public class SetConditionsManager : MonoBehaviour
 
     public void CancelPanel()
     {
-        // Only the defaults and SolidDomain are restored here. The ibeso lists are left as they are.
+        // Only the defaults, SolidDomain and the status are restored here. The ibeso lists are left
+        // as they are.
         besoManager.defaultFixedID = recorded_FixedID;
 
         besoManager.defaultRollerXID = recorded_RollerXID;
@@ -126,6 +129,8 @@ public class SetConditionsManager : MonoBehaviour
         besoManager.defaultForceVec = recorded_ForceVec;
 
         besoManager.SolidDomain = recorded_SolidDomain;
+
+        besoManager.status = recorded_status;
 
         gameManager.active_Btns = true;
 

@@ -100,7 +100,13 @@ public class IOTests : Session
             BESO saved = besoManager.SolutionA._BESO;
             int[] solid = saved.NonVoidDomain.Distinct().ToArray();
             Type("ParametersManager.OpenPanel", "set ResX_Sld 40", "set Vf_Sld 0.3", "ParametersManager.CheckParas");
+            Paint();
+            Type("BrushSystem.CheckPanel");
             Choose(folder + "Solution_A.ibeso", "IOSystem.OpenMdlMode");
+            // The drawing starts again at the loaded model's size.
+            Type("BrushSystem.OpenDrawingPanel");
+            Assert.Equal((128, 80), (Get<DrawMesh>("DrawMesh").texture.width, Get<DrawMesh>("DrawMesh").texture.height));
+            Type("BrushSystem.CancelPanel");
             Assert.Equal((32, 20, 0.5), (besoManager.nelx, besoManager.nely, besoManager.vf));
             Assert.Equal((32 * 20, 32 * 20), (besoManager.ibeso.N, Get<BrushSystem>("BrushSystem").elem_weights.Length));
             Assert.Equal(Enumerable.Range(0, 21), besoManager.defaultFixedID);
