@@ -90,7 +90,9 @@ public class PanelTests : Session
         // The volume fraction is set after smoothing is on, so the reset it starts sets the target.
         Type("OptionsManager.OpenOptionsPanel", "set Option_Smoothing true", "set Seed_SldA 5", "set Seed_SldB 6", "set Seed_SldC 7", "set Seed_SldD 8",
             "OptionsManager.CheckOptions", "ParametersManager.OpenPanel", "set Vf_Sld 0.45", "ParametersManager.CheckParas");
+        Mesh replaced = besoManager.SolutionA.designMesh;
         RunToEnd();
+        Assert.True(replaced == null, "the replaced design mesh is still alive");
 
         foreach (string letter in new[] { "A", "B", "C", "D" })
         {
