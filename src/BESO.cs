@@ -290,7 +290,6 @@ public class BESO
             stopwatch.Stop();
             optInfo.Append("Flt:" + stopwatch.Elapsed.TotalMilliseconds.ToString() + "\n");
             stopwatch.Restart();
-            stopwatch.Restart();
             ADD_DEL(vol);
             stopwatch.Stop();
             optInfo.Append("ADD & DEL:" + stopwatch.Elapsed.TotalMilliseconds.ToString() + "\n");
