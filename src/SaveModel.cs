@@ -28,7 +28,7 @@ public class SaveModel
     /// Throws unless ibeso has converged. ID indexes names, so it must be 0 to 3. File names are
     /// appended directly to path, so path needs a trailing separator.
     /// </summary>
-    public SaveModel(BESO ibeso, Mesh designMesh, int ID, double ranrandomPenaltydom_min, int random_seed, string path, bool smoothing)
+    public SaveModel(BESO ibeso, Mesh designMesh, int ID, double randomPenalty, int random_seed, string path, bool smoothing)
     {
         stopwatch = new System.Diagnostics.Stopwatch();
         if (!ibeso.convergence)
@@ -37,7 +37,7 @@ public class SaveModel
         this.designMesh = designMesh;
         this.ID = ID;
         this.path = path;
-        this.randomPenalty = ranrandomPenaltydom_min;
+        this.randomPenalty = randomPenalty;
         this.random_seed = random_seed;
         this.smoothing = smoothing;
         names = new string[] { "A", "B", "C", "D" };
