@@ -65,12 +65,9 @@ public class MeshMethods
             for (int i = rng.Item1; i < rng.Item2; i++)
             {
                 Vector3 pt = pts[i];
-                double useRadiusBackup = radius;
-                List<int> result;
                 // The radius is squared, so the tree is taken to compare squared distances. At
                 // most 128 neighbours come back per point.
-                result = tree.NearestNeighbors(new[] { pt.x, pt.y, pt.z }, maxReturned, useRadiusBackup * useRadiusBackup).ToList();
-                indices[i] = result;
+                indices[i] = tree.NearestNeighbors(new[] { pt.x, pt.y, pt.z }, maxReturned, radius * radius).ToList();
             }
         });
         return indices;
@@ -80,8 +77,8 @@ public class MeshMethods
     {
         // The cell size fits the grid inside the map; width sets the size only when the grid is
         // wider and the resulting height still fits.
-        if (nelx > nely && nely * (float)mapmeshObj.transform.localScale.x / nelx < (float)mapmeshObj.transform.localScale.y) return (float)mapmeshObj.transform.localScale.x / (float)nelx;
-        else return (float)mapmeshObj.transform.localScale.y / (float)nely;
+        if (nelx > nely && nely * mapmeshObj.transform.localScale.x / nelx < mapmeshObj.transform.localScale.y) return mapmeshObj.transform.localScale.x / nelx;
+        else return mapmeshObj.transform.localScale.y / nely;
     }
 
     public static int[,] GenQuads(int nelx, int nely)
@@ -108,8 +105,8 @@ public class MeshMethods
         Vector3 startPt = mapmeshObj.transform.position - mapmeshObj.transform.localScale * 0.5f;
 
         // The grid is centred along the axis that has room to spare.
-        if (nelx > nely && nely * meshsize < mapmeshObj.transform.localScale.y) startPt = new Vector3(startPt.x, startPt.y + ((float)mapmeshObj.transform.localScale.y - nely * meshsize) * 0.5f, 0);
-        else startPt = new Vector3(startPt.x + ((float)mapmeshObj.transform.localScale.x - nelx * meshsize) * 0.5f, startPt.y, 0);
+        if (nelx > nely && nely * meshsize < mapmeshObj.transform.localScale.y) startPt = new Vector3(startPt.x, startPt.y + (mapmeshObj.transform.localScale.y - nely * meshsize) * 0.5f, 0);
+        else startPt = new Vector3(startPt.x + (mapmeshObj.transform.localScale.x - nelx * meshsize) * 0.5f, startPt.y, 0);
         Vector3[] vertices = new Vector3[(nelx + 1) * (nely + 1)];
         Vector2[] uv = new Vector2[vertices.Length];
         Vector3[] normals = new Vector3[vertices.Length];
@@ -136,8 +133,8 @@ public class MeshMethods
         Mesh mesh = new Mesh();
         Vector3 startPt = mapmeshObj.transform.position - mapmeshObj.transform.localScale * 0.5f;
 
-        if (nelx > nely && nely * meshsize < mapmeshObj.transform.localScale.y) startPt = new Vector3(startPt.x, startPt.y + ((float)mapmeshObj.transform.localScale.y - nely * meshsize) * 0.5f, 0);
-        else startPt = new Vector3(startPt.x + ((float)mapmeshObj.transform.localScale.x - nelx * meshsize) * 0.5f, startPt.y, 0);
+        if (nelx > nely && nely * meshsize < mapmeshObj.transform.localScale.y) startPt = new Vector3(startPt.x, startPt.y + (mapmeshObj.transform.localScale.y - nely * meshsize) * 0.5f, 0);
+        else startPt = new Vector3(startPt.x + (mapmeshObj.transform.localScale.x - nelx * meshsize) * 0.5f, startPt.y, 0);
         var vertices = GenVertices(nelx, nely, meshsize, startPt);
 
         mesh.vertices = vertices;
