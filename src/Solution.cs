@@ -404,7 +404,7 @@ public class Solution : MonoBehaviour
                         // error falls within tolerance or maxIter is reached.
                         while (status == BESOStatus.Run && a > tolerance && curIter < maxIter)
                         {
-                            temp = (double)(highest + lowest) * 0.5;
+                            temp = (highest + lowest) * 0.5;
                             smoothing.UpdateValues(dc_nd, temp);
                             lock (smoothing) smoothing.ComputeMarchingSquares();
                             currentArea = MeshMethods.GetMeshArea(smoothing.Vertices, smoothing.Faces);
@@ -426,10 +426,10 @@ public class Solution : MonoBehaviour
                                 smoothing.UpdateValues(dc_nd, temp);
                                 lock (smoothing) smoothing.ComputeMarchingSquares();
 
-                                double tt3 = targetArea + solidArea;
+                                double targetWithSolid = targetArea + solidArea;
 
-                                float d1 = (float)(Mathf.Abs((float)(area_minvalue - tt3)));
-                                float d2 = (float)(Mathf.Abs((float)(area_maxvalue - tt3)));
+                                float d1 = Mathf.Abs((float)(area_minvalue - targetWithSolid));
+                                float d2 = Mathf.Abs((float)(area_maxvalue - targetWithSolid));
                                 if (d1 > d2)
                                 {
                                     highest = highest + highest * 1e-01f;
@@ -475,11 +475,7 @@ public class Solution : MonoBehaviour
         else
         {
             _BESO = new RP_BESO(besoManager.ibeso);
-            RP_BESO rp_beso = _BESO as RP_BESO;
-            if (rp_beso != null)
-            {
-                rp_beso.SetParameters(besoManager.seedArray[ID], besoManager.randomPenalty);
-            }
+            _BESO.SetParameters(besoManager.seedArray[ID], besoManager.randomPenalty);
         }
 
     }
