@@ -152,22 +152,22 @@ public class Smoothing
     {
 
         ComputeFlags();
-        int iter = 0;
+        int total_faces = 0;
         foreach (int i in num_faces)
         {
-            iter += i;
+            total_faces += i;
         }
 
 
         // When no triangles are expected, Vertices and Faces keep what the previous call left,
         // which is null before the first call.
-        if (iter != 0)
+        if (total_faces != 0)
         {
 
             // Three slots per triangle; for example, 10 triangles give 30 vertices and 30 face
             // indices.
-            Vertices = new Vector3[iter * 3];
-            Faces = new int[iter * 3];
+            Vertices = new Vector3[total_faces * 3];
+            Faces = new int[total_faces * 3];
 
             int count = 0;
             for (int id = 0; id < flags.Length; id++)
