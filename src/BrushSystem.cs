@@ -124,8 +124,8 @@ public class BrushSystem : MonoBehaviour
         CalElementWeights();
         if (filtering) simpleFilteringElems();
         // Removes duplicate element indices while keeping their first-seen order.
-        besoManager.SolidDomain = besoManager.SolidDomain.Select(x => x).GroupBy(y => y).Select(y => y.First()).ToList();
-        besoManager.VoidDomain = besoManager.VoidDomain.Select(x => x).GroupBy(y => y).Select(y => y.First()).ToList();
+        besoManager.SolidDomain = besoManager.SolidDomain.GroupBy(y => y).Select(y => y.First()).ToList();
+        besoManager.VoidDomain = besoManager.VoidDomain.GroupBy(y => y).Select(y => y.First()).ToList();
 
         gameManager.active_Btns = true;
 
@@ -214,7 +214,7 @@ public class BrushSystem : MonoBehaviour
         NativeArray<Color32> Colors = drawMesh.texture.GetRawTextureData<Color32>();
         for (int i = 0; i < Colors.Length; ++i)
         {
-            Colors[i] = (Color32)new Color(1, 1, 1, 1);
+            Colors[i] = new Color(1, 1, 1, 1);
         }
         // Wiping to white also clears the domain colours, so the non-void overlay is drawn again.
         drawMesh.InitializeNonVoidDomain();
@@ -392,9 +392,8 @@ public class BrushSystem : MonoBehaviour
 
     public void PaintMode()
     {
-        // The mode numbers are 0 paint, 1 erase, 2 non-void and 3 non-solid. The button for the
-        // active mode is disabled.
-        drawMesh.mode = 0;
+        // The button for the active mode is disabled.
+        drawMesh.mode = (int)BESOManager.MODE.DRAW;
         PaintBtn.interactable = false;
         ErasureBtn.interactable = true;
         NonVoidBtn.interactable = true;
@@ -403,7 +402,7 @@ public class BrushSystem : MonoBehaviour
 
     public void ErasureMode()
     {
-        drawMesh.mode = 1;
+        drawMesh.mode = (int)BESOManager.MODE.ERASE;
         PaintBtn.interactable = true;
         ErasureBtn.interactable = false;
         NonVoidBtn.interactable = true;
@@ -412,7 +411,7 @@ public class BrushSystem : MonoBehaviour
 
     public void NonVoidDomainMode()
     {
-        drawMesh.mode = 2;
+        drawMesh.mode = (int)BESOManager.MODE.SETNONVOID;
         PaintBtn.interactable = true;
         ErasureBtn.interactable = true;
         NonVoidBtn.interactable = false;
@@ -421,7 +420,7 @@ public class BrushSystem : MonoBehaviour
 
     public void NonSolidDomainMode()
     {
-        drawMesh.mode = 3;
+        drawMesh.mode = (int)BESOManager.MODE.SETNONSOLID;
         PaintBtn.interactable = true;
         ErasureBtn.interactable = true;
         NonVoidBtn.interactable = true;
