@@ -530,9 +530,9 @@ public class BCMesh : MonoBehaviour
     /// (A×B, |A||B| + A·B) and Unity normalizes it. A load straight up would give a zero
     /// quaternion, so it takes a half turn about z instead.
     /// </summary>
-    void CreateForceInst(Vector3 pos, Vector3 scale, Vector2 size) {
+    void CreateForceInst(Vector3 pos, Vector3 scale, Vector2 force) {
         Vector3 A = new Vector3(0f, -1f, 0f);
-        Vector3 B = new Vector3(size.x, size.y, 0f);
+        Vector3 B = new Vector3(force.x, force.y, 0f);
         Vector3 C = Vector3.Cross(A, B);
         // Sqrt(|A|²|B|²) is |A||B|.
         float w = Mathf.Sqrt(Mathf.Pow(A.magnitude, 2) * Mathf.Pow(B.magnitude, 2)) + Vector3.Dot(A, B);   //回転量

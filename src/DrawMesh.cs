@@ -675,12 +675,12 @@ public class DrawMesh : MonoBehaviour
         AllPrefabs.Add(newObj);
     }
 
-    private void CreateForceInst(Vector3 pos, Vector3 scale, Vector2 size, int id)
+    private void CreateForceInst(Vector3 pos, Vector3 scale, Vector2 force, int id)
     {
         GameObject newObj;
 
         Vector3 a = new Vector3(0, -1, 0);
-        Vector3 b = new Vector3(size.x, size.y, 0);
+        Vector3 b = new Vector3(force.x, force.y, 0);
         Vector3 mulVec = Vector3.Cross(a, b);
         // Builds a shortest-arc rotation that turns the prefab's down axis (0, -1, 0) toward the
         // force direction. For a force (1, 0) the cross product is (0, 0, 1) and the scalar part
