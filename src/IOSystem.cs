@@ -388,8 +388,7 @@ public class IOSystem : MonoBehaviour
                     List<int> ForceID = new List<int>(count);
                     for (int i = 0; i < count; i++)
                     {
-                        string temp = stream.ReadLine();
-                        ForceID.Add(Int32.Parse(temp));
+                        ForceID.Add(Int32.Parse(stream.ReadLine()));
                     }
                     besoManager.defaultForceID = ForceID;
                 }
@@ -411,32 +410,29 @@ public class IOSystem : MonoBehaviour
                     List<int> Fixed = new List<int>(count);
                     for (int i = 0; i < count; i++)
                     {
-                        string temp = stream.ReadLine();
-                        Fixed.Add(Int32.Parse(temp));
+                        Fixed.Add(Int32.Parse(stream.ReadLine()));
                     }
                     besoManager.defaultFixedID = Fixed;
                 }
                 if (line.StartsWith("RollerX"))
                 {
                     int count = Int32.Parse(line.Split(',')[1]);
-                    List<int> Fixed = new List<int>(count);
+                    List<int> RollerX = new List<int>(count);
                     for (int i = 0; i < count; i++)
                     {
-                        string temp = stream.ReadLine();
-                        Fixed.Add(Int32.Parse(temp));
+                        RollerX.Add(Int32.Parse(stream.ReadLine()));
                     }
-                    besoManager.defaultRollerXID = Fixed;
+                    besoManager.defaultRollerXID = RollerX;
                 }
                 if (line.StartsWith("RollerY"))
                 {
                     int count = Int32.Parse(line.Split(',')[1]);
-                    List<int> Fixed = new List<int>(count);
+                    List<int> RollerY = new List<int>(count);
                     for (int i = 0; i < count; i++)
                     {
-                        string temp = stream.ReadLine();
-                        Fixed.Add(Int32.Parse(temp));
+                        RollerY.Add(Int32.Parse(stream.ReadLine()));
                     }
-                    besoManager.defaultRollerYID = Fixed;
+                    besoManager.defaultRollerYID = RollerY;
                 }
 
                 // NonVoidDomain fills SolidDomain and NonSolidDomain fills VoidDomain.
@@ -446,8 +442,7 @@ public class IOSystem : MonoBehaviour
                     List<int> NonVoidDomain = new List<int>(count);
                     for (int i = 0; i < count; i++)
                     {
-                        string temp = stream.ReadLine();
-                        NonVoidDomain.Add(Int32.Parse(temp));
+                        NonVoidDomain.Add(Int32.Parse(stream.ReadLine()));
                     }
                     besoManager.SolidDomain = NonVoidDomain;
                 }
@@ -457,8 +452,7 @@ public class IOSystem : MonoBehaviour
                     List<int> NonSolidDomain = new List<int>(count);
                     for (int i = 0; i < count; i++)
                     {
-                        string temp = stream.ReadLine();
-                        NonSolidDomain.Add(Int32.Parse(temp));
+                        NonSolidDomain.Add(Int32.Parse(stream.ReadLine()));
                     }
                     besoManager.VoidDomain = NonSolidDomain;
                 }
