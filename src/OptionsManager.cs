@@ -57,23 +57,23 @@ public class OptionsManager : MonoBehaviour
 
         // The slider label shows the value in percent; randomPenalty is stored as a whole number.
         recordPenalty =  besoManager.randomPenalty;
-        Penalty_Sld.value =  (float)recordPenalty;
+        Penalty_Sld.value =  recordPenalty;
         Penalty_Sld.GetComponentInChildren<Text>().text =  recordPenalty.ToString() + "%";
         
         recorded_seedA =  besoManager.seedArray[0];
-        Seed_SldA.value =  (float)recorded_seedA;
+        Seed_SldA.value =  recorded_seedA;
         Seed_SldA.GetComponentInChildren<Text>().text =  recorded_seedA.ToString();
         
         recorded_seedB =  besoManager.seedArray[1];
-        Seed_SldB.value =  (float)recorded_seedB;
+        Seed_SldB.value =  recorded_seedB;
         Seed_SldB.GetComponentInChildren<Text>().text =  recorded_seedB.ToString();
 
         recorded_seedC =  besoManager.seedArray[2];
-        Seed_SldC.value =  (float)recorded_seedC;
+        Seed_SldC.value =  recorded_seedC;
         Seed_SldC.GetComponentInChildren<Text>().text =  recorded_seedC.ToString();
 
         recorded_seedD =  besoManager.seedArray[3];
-        Seed_SldD.value =  (float)recorded_seedD;
+        Seed_SldD.value =  recorded_seedD;
         Seed_SldD.GetComponentInChildren<Text>().text =  recorded_seedD.ToString();
     }
     public void CheckOptions()

@@ -74,11 +74,11 @@ public class ParametersManager : MonoBehaviour
         // Each value is stored before its slider is set, because assigning Slider.value raises
         // onValueChanged and a listener could overwrite the manager's value.
         recorded_nelx = besoManager.nelx;
-        ResX_Sld.value = (float)recorded_nelx;
+        ResX_Sld.value = recorded_nelx;
         ResX_Sld.GetComponentInChildren<Text>().text = recorded_nelx.ToString();
 
         recorded_nely = besoManager.nely;
-        ResY_Sld.value = (float)recorded_nely;
+        ResY_Sld.value = recorded_nely;
         ResY_Sld.GetComponentInChildren<Text>().text = recorded_nely.ToString();
 
         recorded_rmin = besoManager.rmin;
