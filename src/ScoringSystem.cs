@@ -30,7 +30,7 @@ public class ScoringSystem : MonoBehaviour
     double   recorded_scoreC;
     double   recorded_scoreD;
 
-    double[,] recorded_scored_Xe;
+    double[,] recorded_omega_s;
 
     bool recorded_separate_A = true;
     bool recorded_separate_B = true;
@@ -78,7 +78,7 @@ public class ScoringSystem : MonoBehaviour
         besoManager.Scores[3] = recorded_scoreD;
         // Cloned again on restore so later edits to omega_s never reach the snapshot. Array.Clone
         // copies every double, since they are value types.
-        besoManager.omega_s = (double[,]) recorded_scored_Xe.Clone();
+        besoManager.omega_s = (double[,]) recorded_omega_s.Clone();
         besoManager.scored = false;
 
 
@@ -102,7 +102,7 @@ public class ScoringSystem : MonoBehaviour
         besoManager.status = BESOStatus.Score;
         gameManager.lockSolutions = true;
 
-        recorded_scored_Xe = (double[,]) besoManager.omega_s.Clone();//formal assignment would regards as reference, wrongly saved all run optimized data, and in order to avoid this costing problem, we use the clone to deep copy
+        recorded_omega_s = (double[,]) besoManager.omega_s.Clone();//formal assignment would regards as reference, wrongly saved all run optimized data, and in order to avoid this costing problem, we use the clone to deep copy
 
         if (anim)
         {
