@@ -291,7 +291,7 @@ public class SaveModel
     /// </summary>
     public void WriteObj(bool weld = false)
     {
-        Mesh newMesh = new Mesh();
+        Mesh newMesh;
         if (weld)
         {
             UnityEngine.Debug.Log("Vertices Count" + designMesh.vertexCount.ToString());
@@ -321,8 +321,7 @@ public class SaveModel
 
         // OBJ face indices are 1-based, hence the +1 on every index below.
         ObjText.AppendLine("# " + (newMesh.triangles.Length / 3).ToString() + " faces");
-        int[] triangles;
-        triangles = newMesh.triangles;
+        int[] triangles = newMesh.triangles;
         if(smoothing)
         {
             for (int i = 0; i < newMesh.triangles.Length / 3; i++)
