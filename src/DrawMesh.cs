@@ -645,9 +645,8 @@ public class DrawMesh : MonoBehaviour
 
     private void CreateRollerXSupportInst(Vector3 pos, Vector3 scale, int id)
     {
-        GameObject newObj;
         // z = -0.5 places the marker in front of the mesh plane.
-        newObj = Instantiate(RollerXSupport, new Vector3(pos.x, pos.y, -0.5f), transform.rotation);
+        GameObject newObj = Instantiate(RollerXSupport, new Vector3(pos.x, pos.y, -0.5f), transform.rotation);
         newObj.transform.SetParent(this.transform);
         newObj.transform.localScale = scale;
         // id is the marker's index in its list.
@@ -657,8 +656,7 @@ public class DrawMesh : MonoBehaviour
 
     private void CreateRollerYSupportInst(Vector3 pos, Vector3 scale, int id)
     {
-        GameObject newObj;
-        newObj = Instantiate(RollerYSupport, new Vector3(pos.x, pos.y, -0.5f), transform.rotation);
+        GameObject newObj = Instantiate(RollerYSupport, new Vector3(pos.x, pos.y, -0.5f), transform.rotation);
         newObj.transform.SetParent(this.transform);
         newObj.transform.localScale = scale;
         newObj.GetComponent<SupportObj>().id = id;
@@ -667,8 +665,7 @@ public class DrawMesh : MonoBehaviour
 
     private void CreateFixSupportInst(Vector3 pos, Vector3 scale, int id)
     {
-        GameObject newObj;
-        newObj = Instantiate(FixSupport, new Vector3(pos.x, pos.y, -0.5f), transform.rotation);
+        GameObject newObj = Instantiate(FixSupport, new Vector3(pos.x, pos.y, -0.5f), transform.rotation);
         newObj.transform.SetParent(this.transform);
         newObj.transform.localScale = scale;
         newObj.GetComponent<SupportObj>().id = id;
@@ -677,8 +674,6 @@ public class DrawMesh : MonoBehaviour
 
     private void CreateForceInst(Vector3 pos, Vector3 scale, Vector2 force, int id)
     {
-        GameObject newObj;
-
         Vector3 a = new Vector3(0, -1, 0);
         Vector3 b = new Vector3(force.x, force.y, 0);
         Vector3 mulVec = Vector3.Cross(a, b);
@@ -691,7 +686,7 @@ public class DrawMesh : MonoBehaviour
         // The quaternion is built from raw components and is not normalised here.
         Quaternion rotation = new Quaternion(mulVec.x, mulVec.y, mulVec.z, mulScal);
 
-        newObj = Instantiate(Load, new Vector3(pos.x, pos.y, -0.5f), rotation);
+        GameObject newObj = Instantiate(Load, new Vector3(pos.x, pos.y, -0.5f), rotation);
         newObj.transform.SetParent(this.transform);
         newObj.transform.localScale = scale;
         newObj.GetComponent<LoadObj>().id = id;
