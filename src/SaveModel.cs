@@ -95,11 +95,9 @@ public class SaveModel
         for (int i = 0; i < color.Length; i++)
             color[i] /= count[i];
 
-        Texture2D texture;
-        NativeArray<Color32> colors;
         //initiate a texture
-        texture = new Texture2D(nelx * texRes, nely * texRes);
-        colors = texture.GetRawTextureData<Color32>();
+        Texture2D texture = new Texture2D(nelx * texRes, nely * texRes);
+        NativeArray<Color32> colors = texture.GetRawTextureData<Color32>();
 
         //sample img into colors
         for (int i = 0; i < nelx; i++)
